@@ -117,9 +117,9 @@ public static class AuthCrypto
     public static string NormalizeSecurityCode(string input)
         => new(input.Where(c => !char.IsWhiteSpace(c) && c != '-').Select(char.ToUpperInvariant).ToArray());
 
-    public static string? SecurityCodeFormatError(string input)
+    public static string? SecurityCodeFormatError(string? input)
     {
-        var code = NormalizeSecurityCode(input);
+        var code = NormalizeSecurityCode(input ?? "");
         // Empty input is checked first, so blank input gets its own message.
         if (code.Length == 0)
         {

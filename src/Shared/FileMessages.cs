@@ -110,3 +110,43 @@ public sealed record PullRequestMessage(string Path)
 
 /// <summary>폴더 조회 항목.</summary>
 public sealed record BrowseEntry(string Name, bool IsDirectory, long Size);
+
+/// <summary>폴더 조회 결과. 경로가 비어 있고 IsDriveList면 맨 위 드라이브 목록이다.</summary>
+public sealed record BrowseResponseMessage(string Path, bool IsDriveList, bool Truncated, string Error,
+    IReadOnlyList<BrowseEntry> Entries)
+{
+    /// <summary>오류 글은 잘라서 보낸다.</summary>
+    public const int MaxErrorLength = 200;
+
+    public byte[] Encode()
+    {
+        if (Entries.Count > Protocol.MaxBrowseEntries) throw new ProtocolException("폴더 항목이 너무 많습니다");
+        var w = new PayloadWriter().RawString(Path, Protocol.MaxPathBytes).Bool(IsDriveList).Bool(Truncated)
+            .String(Error, MaxErrorLength).U16((ushort)Entries.Count);
+        foreach (var e in Entries) w.RawString(e.Name, Protocol.MaxNameBytes).Bool(e.IsDirectory).I64(e.Size);
+        var payload = w.ToArray();
+        if (payload.Length > Protocol.MaxBrowsePayload) throw new ProtocolException("폴더 목록이 너무 큽니다");
+        return payload;
+    }
+
+    public static BrowseResponseMessage Decode(byte[] payload)
+    {
+        if (payload.Length > Protocol.MaxBrowsePayload) throw new ProtocolException("폴더 목록이 너무 큽니다");
+        var r = new PayloadReader(payload);
+        var path = r.RawString(Protocol.MaxPathBytes);
+        var isDriveList = r.Bool();
+        var truncated = r.Bool();
+        var error = r.String(MaxErrorLength);
+        var count = r.U16();
+        if (count > Protocol.MaxBrowseEntries) throw new ProtocolException("폴더 항목이 너무 많습니다");
+        var entries = new List<BrowseEntry>(count);
+        for (var i = 0; i < count; i++)
+        {
+            var entry = new BrowseEntry(r.RawString(Protocol.MaxNameBytes), r.Bool(), r.I64());
+            if (entry.Size < 0) throw new ProtocolException("파일 크기가 잘못되었습니다");
+            entries.Add(entry);
+        }
+        r.End();
+        return new BrowseResponseMessage(path, isDriveList, truncated, error, entries);
+    }
+}

@@ -151,3 +151,32 @@ public sealed record MouseWheelMessage(short Delta, bool Horizontal)
         return m;
     }
 };
+
+/// <summary>화면 펜 한 토막 (관리자 → 에이전트). 좌표는 화면 영역 안에서 0..65535로 정규화한다. 0 = 빨강, 1 = 파랑</summary>
+public sealed record DrawStrokeMessage(byte Color, bool NewStroke, IReadOnlyList<(ushort X, ushort Y)> Points)
+{
+    /// <summary>한 메시지의 점 수 상한. 1 + 1 + 2 + 256 x 4 = 1028바이트</summary>
+    public const int MaxPoints = 256;
+
+    public byte[] Encode()
+    {
+        if (Points.Count is 0 or > MaxPoints) throw new ProtocolException("그림 점 수가 잘못되었습니다");
+        var w = new PayloadWriter().U8(Color).Bool(NewStroke).U16((ushort)Points.Count);
+        foreach (var (x, y) in Points) w.U16(x).U16(y);
+        return w.ToArray();
+    }
+
+    public static DrawStrokeMessage Decode(byte[] payload)
+    {
+        var r = new PayloadReader(payload);
+        var color = r.U8();
+        var newStroke = r.Bool();
+        var count = r.U16();
+        // An empty stroke is refused too: the overlay cannot draw a line through no points.
+        if (count is 0 or > MaxPoints) throw new ProtocolException("그림 점 수가 잘못되었습니다");
+        var points = new (ushort X, ushort Y)[count];
+        for (var i = 0; i < count; i++) points[i] = (r.U16(), r.U16());
+        r.End();
+        return new DrawStrokeMessage(color, newStroke, points);
+    }
+};

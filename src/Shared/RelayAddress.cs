@@ -26,10 +26,10 @@ public static class RelayAddress
         else
         {
             var lastColon = text.LastIndexOf(':');
-            // A split happens only when there is exactly one colon, not at index 0. A bare IPv6
+            // A split happens only when there is exactly one colon. A bare IPv6
             // like "::1" becomes the whole host with the default port, and ":80" is rejected for
             // its empty host.
-            if (lastColon > 0 && text.IndexOf(':') == lastColon)
+            if (lastColon >= 0 && text.IndexOf(':') == lastColon)
             {
                 host = text[..lastColon];
                 if (!int.TryParse(text[(lastColon + 1)..], out port)) return false;

@@ -399,4 +399,58 @@ public sealed record ServerList(long Serial, long Issued, IReadOnlyList<ServerLi
     }
 
     public string ToJson() => Envelope.ToJson().ToJsonString();
+
+    /// <summary>
+    /// 중계 서버에 목록을 묻는다(역할 RoleServers, 방 RoomServers). 상태 0 뒤, 또는 대기 중인 서버의
+    /// 상태 9 뒤에 4바이트 길이 + 목록 봉투(JSON)가 온다. 받은 목록은 서명을 보지 않은 것이다: Envelope만
+    /// 믿을 수 있고, 받는 쪽(RelayDirectory.AcceptList)이 제 운영사 키로 검증해 내용을 읽는다.
+    /// </summary>
+    public static async Task<(ProbeResult Result, ServerList? List)> FetchAsync(string address, TimeSpan timeout,
+        CancellationToken ct)
+    {
+        if (!RelayAddress.TryParse(address, out var host, out var port))
+            return (ProbeResult.Failed, null);
+        using var tcp = new System.Net.Sockets.TcpClient { NoDelay = true };
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        deadline.CancelAfter(timeout);
+        ProbeResult result;
+        System.Net.Sockets.NetworkStream net;
+        try
+        {
+            await tcp.ConnectAsync(host, port, deadline.Token);
+            net = tcp.GetStream();
+            await net.WriteAsync(RelayRendezvous.EncodeHeader(RelayRendezvous.RoleServers, RelayRendezvous.RoomServers), deadline.Token);
+            var status = new byte[1];
+            await net.ReadExactlyAsync(status, deadline.Token);
+            // A relay that does not know the role answers BadRequest: it is reachable, only old.
+            result = status[0] switch
+            {
+                RelayRendezvous.StatusOk => ProbeResult.Active,
+                RelayRendezvous.StatusStandby => ProbeResult.Standby,
+                RelayRendezvous.StatusBadRequest => ProbeResult.OldRelay,
+                _ => ProbeResult.Failed,
+            };
+        }
+        catch (Exception ex) when (ex is System.Net.Sockets.SocketException or IOException
+            || (ex is OperationCanceledException && !ct.IsCancellationRequested))
+        {
+            return (ProbeResult.Failed, null);
+        }
+        if (result is ProbeResult.OldRelay or ProbeResult.Failed)
+            return (result, null);
+
+        try
+        {
+            // The relay's answer stands even when its list cannot be read.
+            var json = await AccountConnection.ReadAsync(net, 4 * SignedEnvelope.MaxBodyBytes, deadline.Token);
+            return (result, SignedEnvelope.FromJson(json) is { } envelope
+                ? new ServerList(0, 0, Array.Empty<Entry>(), envelope)
+                : null);
+        }
+        catch (Exception ex) when (ex is AccountException or System.Net.Sockets.SocketException or IOException
+            || (ex is OperationCanceledException && !ct.IsCancellationRequested))
+        {
+            return (result, null);
+        }
+    }
 }

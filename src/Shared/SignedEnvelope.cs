@@ -22,6 +22,28 @@ public sealed record SignedEnvelope(byte[] Body, byte[] Signature)
         ["sig"] = Convert.ToBase64String(Signature),
     };
 
+    /// <summary>The inverse of <see cref="ToJson"/>: null for anything that is not an object with
+    /// Base64 "body" and "sig" strings, or whose body is over <see cref="MaxBodyBytes"/>.</summary>
+    public static SignedEnvelope? FromJson(JsonNode? node)
+    {
+        try
+        {
+            if (node is not JsonObject obj
+                || obj["body"] is not JsonValue bodyNode || !bodyNode.TryGetValue<string>(out var body)
+                || obj["sig"] is not JsonValue sigNode || !sigNode.TryGetValue<string>(out var sig))
+                return null;
+            // The length is checked on the Base64 text first, so an oversized body is never decoded.
+            if (body.Length > (MaxBodyBytes + 2) / 3 * 4)
+                return null;
+            var bytes = Convert.FromBase64String(body);
+            return bytes.Length > MaxBodyBytes ? null : new SignedEnvelope(bytes, Convert.FromBase64String(sig));
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Signs a fresh envelope with the given account key, over the
     /// label-prefixed exact bytes of a freshly serialised body.</summary>
     public static SignedEnvelope Create(ECDsa key, string label, JsonObject body)
