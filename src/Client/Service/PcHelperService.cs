@@ -221,7 +221,7 @@ internal static class PcHelperService
                 // Only the first instance asks for FirstPipeInstance, so creation fails if another
                 // process already owns this pipe name. Later instances join the pipe this loop
                 // created.
-                pipe = Win7.CreatePipe("ObvaRio.Service.v1", PipeDirection.InOut,
+                pipe = ObvaRio.Win7.Win7Compat.CreatePipe("ObvaRio.Service.v1", PipeDirection.InOut,
                     NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous | (first ? PipeOptions.FirstPipeInstance : 0),
