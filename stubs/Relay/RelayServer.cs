@@ -62,6 +62,12 @@ public sealed partial class RelayServer : IDisposable
                     case RelayRendezvous.RoleServers when room == RelayRendezvous.RoomServers:
                         await ServersAsync(net);
                         break;
+                    case RelayRendezvous.RoleHostAuth:
+                        await HostAsync(net, room);
+                        break;
+                    case RelayRendezvous.RoleGuest:
+                        await GuestAsync(net, room);
+                        break;
                     case RelayRendezvous.RoleUpdate:
                         await UpdateAsync(net, room);
                         break;

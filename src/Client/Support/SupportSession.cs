@@ -1,0 +1,339 @@
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using ObvaRio.Client.Network;
+using ObvaRio.Shared;
+
+namespace ObvaRio.Client.Support;
+
+internal enum SessionState
+{
+    Connecting,
+    Connected,
+    Reconnecting,
+    Ended,
+}
+
+/// <summary>
+/// 상담원 한 명과의 연결. 바로 또는 중계 서버를 거쳐 TLS로 잇고, 인증서를 보안 코드나 고객의 확인으로 믿은
+/// 뒤 접속 키로 서로를 증명한다(Hello → Challenge → Auth → AuthResult). 연결이 잠깐 끊기면 받아 둔 재연결
+/// 비밀로 ResumeGrace 안에 다시 잇는다.
+/// </summary>
+internal sealed partial class SupportSession : IAsyncDisposable
+{
+    private static readonly TimeSpan ResumeRetryDelay = TimeSpan.FromSeconds(1);
+
+    private readonly SessionTarget _target;
+    private readonly ISessionHost _host;
+    private readonly AdminTrustStore _trust;
+    private readonly CancellationTokenSource _cts = new();
+    private MessageChannel? _channel;
+    private byte[]? _certificateHash;
+    private byte[]? _resumeSecret;
+    private Task _loop = Task.CompletedTask;
+    private volatile bool _closing;
+
+    public SupportSession(SessionTarget target, ISessionHost host, AdminTrustStore? trust = null)
+    {
+        _target = target;
+        _host = host;
+        _trust = trust ?? new AdminTrustStore();
+    }
+
+    public SessionState State { get; private set; } = SessionState.Connecting;
+
+    /// <summary>끝난 까닭(고객에게 보일 글).</summary>
+    public string? EndReason { get; private set; }
+
+    /// <summary>맞춘 프로토콜 버전.</summary>
+    public int Version { get; private set; } = Protocol.Version;
+
+    /// <summary>관리자 인증서의 SHA-256.</summary>
+    public byte[]? CertificateHash => _certificateHash;
+
+    public event Action<SupportSession>? StateChanged;
+
+    /// <summary>메시지 루프. 세션이 끝나면 끝난다.</summary>
+    public Task Completion => _loop;
+
+    /// <summary>
+    /// 연결하고 인증한다. 관리자가 버전이 다르다고 하면 한 단계씩 낮춰 MinVersion까지 다시 한다. 실패하면
+    /// AuthFailedException(관리자가 거절), InvalidOperationException(중계·신뢰 거절, 글이 있다) 등을 던진다.
+    /// </summary>
+    public async Task ConnectAsync(CancellationToken ct = default)
+    {
+        for (var version = Protocol.Version; ; version = Protocol.PreviousVersion(version))
+        {
+            try
+            {
+                _channel = await OpenAsync(version, resume: false, ct);
+                Version = version;
+                break;
+            }
+            catch (AuthFailedException e) when (e.Status == AuthStatus.VersionMismatch && version > Protocol.MinVersion) { }
+        }
+        SetState(SessionState.Connected);
+        _loop = Task.Run(RunAsync);
+    }
+
+    /// <summary>고객이 연결을 끊는다. 관리자에게 Bye를 보낸다.</summary>
+    public async Task DisconnectAsync()
+    {
+        _closing = true;
+        try
+        {
+            if (_channel is { } channel) await channel.SendAsync(MessageType.Bye).WaitAsync(TimeSpan.FromSeconds(2));
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException or TimeoutException or ProtocolException) { }
+        _cts.Cancel();
+        _channel?.Dispose();
+        await _loop;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (State != SessionState.Ended) await DisconnectAsync();
+        _cts.Dispose();
+    }
+
+    /// <summary>관리자에게 한 메시지를 보낸다. 끊긴 동안이면 버린다.</summary>
+    internal async Task SendAsync(MessageType type, byte[]? payload = null)
+    {
+        if (_channel is not { } channel || State != SessionState.Connected) return;
+        try { await channel.SendAsync(type, payload, _cts.Token); }
+        catch (Exception e) when (e is IOException or ObjectDisposedException or OperationCanceledException)
+        {
+            // The receive loop sees the same loss and resumes.
+        }
+    }
+
+    private void SetState(SessionState state)
+    {
+        State = state;
+        StateChanged?.Invoke(this);
+    }
+
+    private async Task<MessageChannel> OpenAsync(int version, bool resume, CancellationToken ct)
+    {
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct, _cts.Token);
+        deadline.CancelAfter(Protocol.HandshakeTimeout);
+        var token = deadline.Token;
+        var tcp = new TcpClient { NoDelay = true };
+        SslStream? ssl = null;
+        try
+        {
+            await tcp.ConnectAsync(_target.Host, _target.Port, token);
+            var net = tcp.GetStream();
+            if (_target.Room is { } room)
+            {
+                await net.WriteAsync(RelayRendezvous.EncodeHeader(RelayRendezvous.RoleGuest, room), token);
+                var status = new byte[1];
+                await net.ReadExactlyAsync(status, token);
+                if (status[0] != RelayRendezvous.StatusOk)
+                    throw new RelayRefusedException(status[0]);
+            }
+
+            // The certificate is judged by its hash below, not by a chain.
+            ssl = new SslStream(net, leaveInnerStreamOpen: false);
+            await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
+            {
+                TargetHost = AuthCrypto.TlsTargetHost,
+                EnabledSslProtocols = AuthCrypto.TlsProtocols,
+                CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
+                RemoteCertificateValidationCallback = (_, certificate, _, _) => certificate is not null,
+            }, token);
+            var hash = AuthCrypto.CertificateHash(ssl.RemoteCertificate!);
+            if (resume)
+            {
+                if (!AuthCrypto.ProofEquals(hash, _certificateHash!))
+                    throw new InvalidOperationException("관리자 인증서가 바뀌어 다시 연결하지 않습니다.");
+            }
+            else
+            {
+                await TrustAsync(hash);
+            }
+
+            var channel = new MessageChannel(ssl);
+            await HandshakeAsync(channel, version, resume, hash, token);
+            _certificateHash = hash;
+            return channel;
+        }
+        catch
+        {
+            ssl?.Dispose();
+            tcp.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// 중계를 거치면 인증서가 설정의 보안 코드와 맞아야 한다. 바로 연결하면 회사 보안 코드, 전에 믿은 해시,
+    /// 고객의 확인 순으로 본다.
+    /// </summary>
+    private async Task TrustAsync(byte[] hash)
+    {
+        if (_target.ViaRelay)
+        {
+            if (!AuthCrypto.SecurityCodeMatches(_target.SecurityCode, hash))
+                throw new InvalidOperationException("관리자 보안 코드가 설정의 보안 코드와 다릅니다. 연결하지 않습니다. 상담원에게 보안 코드를 다시 확인해 주세요.");
+            return;
+        }
+        var trusted = _trust.Get(_target.Address);
+        switch (CompanyCodeLookup.DecideDirect(_target.PinnedCompanyCode, trusted, hash))
+        {
+            case DirectAdminDecision.Accept:
+                return;
+            case DirectAdminDecision.Refuse:
+                throw new InvalidOperationException(CompanyCodeLookup.ChangedMessage);
+            default:
+                if (!await _host.ConfirmAdminAsync(hash, changed: trusted is not null))
+                    throw new InvalidOperationException("보안 코드를 확인하지 않아 연결하지 않았습니다.");
+                _trust.Set(_target.Address, hash);
+                return;
+        }
+    }
+
+    private async Task HandshakeAsync(MessageChannel channel, int version, bool resume, byte[] hash, CancellationToken token)
+    {
+        var clientNonce = AuthCrypto.NewNonce();
+        var hello = new HelloMessage(version, clientNonce, Environment.MachineName, Environment.UserName,
+            resume ? AuthCrypto.ResumeId(_resumeSecret!) : []);
+        await channel.SendAsync(MessageType.Hello, hello.Encode(), token);
+
+        var (type, payload) = await channel.ReceiveAsync(token);
+        // The admin may refuse right after Hello, for a version it does not speak or when busy.
+        if (type == MessageType.AuthResult)
+            throw new AuthFailedException(Refusal(AuthResultMessage.Decode(payload).Status));
+        var serverNonce = ChallengeMessage.Decode(Expect(type, MessageType.Challenge, payload)).ServerNonce;
+        var proof = resume
+            ? AuthCrypto.ResumeClientProof(_resumeSecret!, clientNonce, serverNonce, hash)
+            : AuthCrypto.ClientProof(_target.AccessKey, clientNonce, serverNonce, hash);
+        await channel.SendAsync(MessageType.Auth, new AuthMessage(proof).Encode(), token);
+
+        (type, payload) = await channel.ReceiveAsync(token);
+        var result = AuthResultMessage.Decode(Expect(type, MessageType.AuthResult, payload));
+        if (result.Status != AuthStatus.Ok) throw new AuthFailedException(result.Status);
+        var expected = resume
+            ? AuthCrypto.ResumeServerProof(_resumeSecret!, clientNonce, serverNonce, hash)
+            : AuthCrypto.ServerProof(_target.AccessKey, clientNonce, serverNonce, hash);
+        if (!AuthCrypto.ProofEquals(expected, result.ServerProof))
+            throw new InvalidOperationException("관리자를 확인하지 못했습니다. 연결을 끊습니다.");
+    }
+
+    /// <summary>Ok를 내세운 이른 거절은 있을 수 없으니 형식 오류로 본다.</summary>
+    private static AuthStatus Refusal(AuthStatus status) =>
+        status == AuthStatus.Ok ? throw new ProtocolException("인증 순서가 맞지 않습니다") : status;
+
+    private static byte[] Expect(MessageType type, MessageType expected, byte[] payload) =>
+        type == expected ? payload : throw new ProtocolException("인증 순서가 맞지 않습니다");
+
+    /// <summary>메시지 루프. 끊기면 재연결 비밀로 다시 잇고, Bye나 고객의 끊기에서 끝난다.</summary>
+    private async Task RunAsync()
+    {
+        try
+        {
+            while (true)
+            {
+                var reason = await PumpAsync(_channel!);
+                if (reason is not null || _closing) { End(reason ?? "연결을 끊었습니다."); return; }
+                if (_resumeSecret is null) { End("관리자와 연결이 끊겼습니다."); return; }
+                SetState(SessionState.Reconnecting);
+                var giveUp = DateTime.UtcNow + Protocol.ResumeGrace;
+                while (State == SessionState.Reconnecting)
+                {
+                    try
+                    {
+                        _channel = await OpenAsync(Version, resume: true, _cts.Token);
+                        SetState(SessionState.Connected);
+                    }
+                    catch (Exception) when (_closing) { End("연결을 끊었습니다."); return; }
+                    catch (AuthFailedException e) { End(e.Message); return; }
+                    // A changed certificate or a broken proof ends it; a relay without the admin
+                    // yet, or no network, is tried again until the grace runs out.
+                    catch (InvalidOperationException e) when (e is not RelayRefusedException) { End(e.Message); return; }
+                    catch (Exception e) when (e is IOException or SocketException or OperationCanceledException
+                        or RelayRefusedException or System.Security.Authentication.AuthenticationException)
+                    {
+                        if (DateTime.UtcNow > giveUp) { End("관리자와 연결이 끊겨 다시 잇지 못했습니다."); return; }
+                        try { await Task.Delay(ResumeRetryDelay, _cts.Token); }
+                        catch (OperationCanceledException) { End("연결을 끊었습니다."); return; }
+                    }
+                }
+            }
+        }
+        catch (Exception e) when (e is ProtocolException)
+        {
+            End("관리자가 잘못된 데이터를 보내 연결을 끊었습니다.");
+        }
+    }
+
+    /// <summary>한 연결에서 메시지를 받는다. 끝났으면 그 까닭, 끊겼으면 null.</summary>
+    private async Task<string?> PumpAsync(MessageChannel channel)
+    {
+        using var pumpCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+        var pinger = PingAsync(channel, pumpCts.Token);
+        try
+        {
+            while (true)
+            {
+                using var idle = CancellationTokenSource.CreateLinkedTokenSource(pumpCts.Token);
+                idle.CancelAfter(Protocol.IdleTimeout);
+                var (type, payload) = await channel.ReceiveAsync(idle.Token);
+                switch (type)
+                {
+                    case MessageType.Ping:
+                        break;
+                    case MessageType.Bye:
+                        return "상담원이 연결을 끊었습니다.";
+                    case MessageType.ResumeGrant:
+                        _resumeSecret = ResumeGrantMessage.Decode(payload).Secret;
+                        break;
+                    default:
+                        await HandleAsync(type, payload);
+                        break;
+                }
+            }
+        }
+        catch (Exception e) when (e is IOException or OperationCanceledException or ObjectDisposedException)
+        {
+            channel.Dispose();
+            return null;
+        }
+        finally
+        {
+            pumpCts.Cancel();
+            await pinger;
+        }
+    }
+
+    private static async Task PingAsync(MessageChannel channel, CancellationToken ct)
+    {
+        try
+        {
+            while (true)
+            {
+                await Task.Delay(Protocol.PingInterval, ct);
+                await channel.SendAsync(MessageType.Ping, null, ct);
+            }
+        }
+        catch (Exception e) when (e is OperationCanceledException or IOException or ObjectDisposedException) { }
+    }
+
+    /// <summary>세션 중의 메시지. 화면·제어([F]), 파일([G])이 여기서 갈라진다.</summary>
+    private Task HandleAsync(MessageType type, byte[] payload) => Task.CompletedTask;
+
+    private void End(string reason)
+    {
+        if (State == SessionState.Ended) return;
+        EndReason = reason;
+        _resumeSecret = null;
+        _channel?.Dispose();
+        SetState(SessionState.Ended);
+    }
+}
+
+/// <summary>중계 서버가 연결을 거절했다(상태 바이트). 글은 RelayRendezvous.DescribeStatus의 것이다.</summary>
+internal sealed class RelayRefusedException(byte status) : InvalidOperationException(RelayRendezvous.DescribeStatus(status))
+{
+    public byte Status { get; } = status;
+}
