@@ -47,5 +47,19 @@ public sealed class MessageChannel : IDisposable
         return (type, payload);
     }
 
+    /// <summary>조용한 연결이 IdleTimeout으로 끊기지 않도록 PingInterval마다 Ping을 보낸다. 끊기거나 취소되면 끝난다.</summary>
+    public async Task PingAsync(CancellationToken ct)
+    {
+        try
+        {
+            while (true)
+            {
+                await Task.Delay(Protocol.PingInterval, ct);
+                await SendAsync(MessageType.Ping, null, ct);
+            }
+        }
+        catch (Exception e) when (e is OperationCanceledException or IOException or ObjectDisposedException) { }
+    }
+
     public void Dispose() => _stream.Dispose();
 }

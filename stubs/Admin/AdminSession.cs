@@ -43,7 +43,7 @@ public sealed partial class AdminSession
             Resumes++;
         }
         using var pinging = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        _ = PingAsync(channel, pinging.Token);
+        _ = channel.PingAsync(pinging.Token);
         try
         {
             while (true)
@@ -62,19 +62,6 @@ public sealed partial class AdminSession
             }
         }
         finally { pinging.Cancel(); }
-    }
-
-    private static async Task PingAsync(MessageChannel channel, CancellationToken ct)
-    {
-        try
-        {
-            while (true)
-            {
-                await Task.Delay(Protocol.PingInterval, ct);
-                await channel.SendAsync(MessageType.Ping, null, ct);
-            }
-        }
-        catch (Exception e) when (e is OperationCanceledException or IOException or ObjectDisposedException) { }
     }
 
     public async Task SendAsync(MessageType type, byte[]? payload = null)

@@ -271,7 +271,7 @@ internal sealed partial class SupportSession : IAsyncDisposable
     private async Task<string?> PumpAsync(MessageChannel channel)
     {
         using var pumpCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
-        var pinger = PingAsync(channel, pumpCts.Token);
+        var pinger = channel.PingAsync(pumpCts.Token);
         try
         {
             while (true)
@@ -304,19 +304,6 @@ internal sealed partial class SupportSession : IAsyncDisposable
             pumpCts.Cancel();
             await pinger;
         }
-    }
-
-    private static async Task PingAsync(MessageChannel channel, CancellationToken ct)
-    {
-        try
-        {
-            while (true)
-            {
-                await Task.Delay(Protocol.PingInterval, ct);
-                await channel.SendAsync(MessageType.Ping, null, ct);
-            }
-        }
-        catch (Exception e) when (e is OperationCanceledException or IOException or ObjectDisposedException) { }
     }
 
     /// <summary>세션 중의 메시지. 화면·제어([F]), 파일([G])이 여기서 갈라진다.</summary>
