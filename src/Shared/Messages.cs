@@ -180,3 +180,49 @@ public sealed record DrawStrokeMessage(byte Color, bool NewStroke, IReadOnlyList
         return new DrawStrokeMessage(color, newStroke, points);
     }
 };
+
+/// <summary>모니터 목록 (에이전트 → 관리자). 개수, 고른 모니터(255 = 전체), 5칸의 (x, y, 너비, 높이). 늘 82바이트</summary>
+public sealed record MonitorListMessage(int Selected, IReadOnlyList<(int X, int Y, int Width, int Height)> Monitors)
+{
+    public const int MaxMonitors = 5;
+    public const byte All = 255;
+
+    public byte[] Encode()
+    {
+        if (Monitors.Count > MaxMonitors) throw new ProtocolException("모니터가 너무 많습니다");
+        var w = new PayloadWriter().U8((byte)Monitors.Count).U8(Selected < 0 ? All : (byte)Selected);
+        for (var i = 0; i < MaxMonitors; i++)
+        {
+            var (x, y, width, height) = i < Monitors.Count ? Monitors[i] : default;
+            w.I32(x).I32(y).I32(width).I32(height);
+        }
+        return w.ToArray();
+    }
+
+    public static MonitorListMessage Decode(byte[] payload)
+    {
+        var r = new PayloadReader(payload);
+        var count = r.U8();
+        var selected = r.U8();
+        if (count > MaxMonitors || (selected != All && selected >= count)) throw new ProtocolException("모니터 목록이 잘못되었습니다");
+        var monitors = new (int, int, int, int)[MaxMonitors];
+        for (var i = 0; i < MaxMonitors; i++) monitors[i] = (r.I32(), r.I32(), r.I32(), r.I32());
+        r.End();
+        return new MonitorListMessage(selected == All ? -1 : selected, monitors[..count]);
+    }
+};
+
+/// <summary>모니터 고르기 (관리자 → 에이전트). 255 = 전체</summary>
+public sealed record SelectMonitorMessage(int Index)
+{
+    public byte[] Encode() => new PayloadWriter().U8(Index < 0 ? MonitorListMessage.All : (byte)Index).ToArray();
+
+    public static SelectMonitorMessage Decode(byte[] payload)
+    {
+        var r = new PayloadReader(payload);
+        var index = r.U8();
+        r.End();
+        if (index >= MonitorListMessage.MaxMonitors && index != MonitorListMessage.All) throw new ProtocolException("모니터 번호가 잘못되었습니다");
+        return new SelectMonitorMessage(index == MonitorListMessage.All ? -1 : index);
+    }
+};

@@ -24,6 +24,7 @@ public sealed partial class AdminServer : IDisposable
     public AdminServer(string dataDir, int agentNumber = 1, int maxVersion = Protocol.Version)
     {
         Directory.CreateDirectory(dataDir);
+        DataDir = dataDir;
         var pfx = Path.Combine(dataDir, "admin.pfx");
         if (!File.Exists(pfx))
         {
@@ -39,6 +40,7 @@ public sealed partial class AdminServer : IDisposable
         MaxVersion = maxVersion;
     }
 
+    public string DataDir { get; }
     public X509Certificate2 Certificate { get; }
     public byte[] CertificateHash { get; }
     public string SecurityCode => AuthCrypto.SecurityCode(CertificateHash);

@@ -50,7 +50,8 @@ while (Console.ReadLine() is { } line)
         continue;
     }
     try { Console.WriteLine(await AdminCommands.RunAsync(session, line)); }
-    catch (Exception e) when (e is IOException or ProtocolException or FormatException or ObjectDisposedException)
+    catch (Exception e) when (e is IOException or ProtocolException or FormatException or ObjectDisposedException
+        or ArgumentException or IndexOutOfRangeException or OverflowException)
     {
         Console.WriteLine("실패: " + e.Message);
     }

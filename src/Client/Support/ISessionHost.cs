@@ -1,3 +1,7 @@
+using ObvaRio.Client.Network;
+using ObvaRio.Client.Platform;
+using ObvaRio.Shared;
+
 namespace ObvaRio.Client.Support;
 
 /// <summary>
@@ -10,4 +14,43 @@ internal interface ISessionHost
     /// 보안 코드로 고객이 확인한다(SecurityCodeDialog). 맞으면 true.
     /// </summary>
     Task<bool> ConfirmAdminAsync(byte[] certificateHash, bool changed);
+
+    /// <summary>이 PC의 살아 있는 세션들(다른 상담원에게 제어 중임을 알린다).</summary>
+    IReadOnlyCollection<SupportSession> Sessions { get; }
+
+    /// <summary>세션마다 하나의 화면 캡처(ScreenStreamer).</summary>
+    IScreenCapture CreateCapture(Func<bool> controlAllowed);
+
+    IInputInjector Input { get; }
+
+    /// <summary>모니터(주 모니터가 먼저)와 고른 것(-1 = 전체). 바뀌면 MonitorsChanged.</summary>
+    IReadOnlyList<Rectangle> Monitors { get; }
+    int SelectedMonitor { get; }
+    bool SelectMonitor(int index);
+    event Action? MonitorsChanged;
+
+    /// <summary>화면 펜(DrawOverlay). owner는 그린 세션이다.</summary>
+    void Draw(object owner, DrawStrokeMessage stroke);
+    void ClearDrawing(object owner);
+
+    /// <summary>다시 시작을 고객에게 묻는다(RestartNoticeForm의 초읽기). 승인이나 시간 만료면 true.</summary>
+    Task<bool> AskRestartAsync();
+    /// <summary>다시 켜진 뒤 이어 붙일 상태를 남긴다(RestartResume.Save).</summary>
+    bool SaveRestart(RestartResume.State state);
+    /// <summary>Windows를 다시 시작한다.</summary>
+    bool RestartWindows();
+
+    /// <summary>서비스에 Ctrl+Alt+Del을 부탁한다. 서비스가 띄운 프로그램이 아니면 false.</summary>
+    bool SecureAttention();
+
+    /// <summary>세션이 사는 동안의 알림(BannerForm). 그 "연결 끊기"가 disconnect를 부른다.</summary>
+    IBanner ShowBanner(Action disconnect);
+}
+
+/// <summary>연결 중임을 알리는 표시.</summary>
+internal interface IBanner
+{
+    void SetMessage(string text);
+    void Show();
+    void Close();
 }

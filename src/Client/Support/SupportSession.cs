@@ -32,12 +32,29 @@ internal sealed partial class SupportSession : IAsyncDisposable
     private byte[]? _resumeSecret;
     private Task _loop = Task.CompletedTask;
     private volatile bool _closing;
+    private int _disposed;
+    private readonly DateTime? _restartUntil;
 
     public SupportSession(SessionTarget target, ISessionHost host, AdminTrustStore? trust = null)
     {
         _target = target;
         _host = host;
         _trust = trust ?? new AdminTrustStore();
+        AgentNumber = AgentFrom(target);
+    }
+
+    /// <summary>
+    /// Windows를 다시 시작하기 전에 남긴 상태로 같은 세션에 다시 붙는다(--after-restart). 접속 키 없이 재연결
+    /// 비밀로 잇고, 그 상태가 끝나는 때까지 되풀이한다.
+    /// </summary>
+    public SupportSession(RestartResume.State state, ISessionHost host, AdminTrustStore? trust = null)
+        : this(new SessionTarget(state.Host, state.Port, state.RoomId.Length > 0 ? state.RoomId : null, ""), host, trust)
+    {
+        _resumeSecret = state.Secret;
+        _certificateHash = state.CertificateHash;
+        Version = state.Version;
+        _controlAllowed = state.ControlAllowed;
+        _restartUntil = state.ExpiresUtc;
     }
 
     public SessionState State { get; private set; } = SessionState.Connecting;
@@ -62,18 +79,26 @@ internal sealed partial class SupportSession : IAsyncDisposable
     /// </summary>
     public async Task ConnectAsync(CancellationToken ct = default)
     {
-        for (var version = Protocol.Version; ; version = Protocol.PreviousVersion(version))
+        if (_restartUntil is { } until)
         {
-            try
+            _channel = await ResumeAsync(until, ct);
+        }
+        else
+        {
+            for (var version = Protocol.Version; ; version = Protocol.PreviousVersion(version))
             {
-                _channel = await OpenAsync(version, resume: false, ct);
-                Version = version;
-                break;
+                try
+                {
+                    _channel = await OpenAsync(version, resume: false, ct);
+                    Version = version;
+                    break;
+                }
+                catch (AuthFailedException e) when (e.Status == AuthStatus.VersionMismatch && version > Protocol.MinVersion) { }
             }
-            catch (AuthFailedException e) when (e.Status == AuthStatus.VersionMismatch && version > Protocol.MinVersion) { }
         }
         SetState(SessionState.Connected);
         _loop = Task.Run(RunAsync);
+        await OnConnectedAsync();
     }
 
     /// <summary>고객이 연결을 끊는다. 관리자에게 Bye를 보낸다.</summary>
@@ -92,7 +117,8 @@ internal sealed partial class SupportSession : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (State != SessionState.Ended) await DisconnectAsync();
+        if (Interlocked.Exchange(ref _disposed, 1) == 1) return;
+        if (State is SessionState.Connected or SessionState.Reconnecting) await DisconnectAsync();
         _cts.Dispose();
     }
 
@@ -110,6 +136,7 @@ internal sealed partial class SupportSession : IAsyncDisposable
     private void SetState(SessionState state)
     {
         State = state;
+        UpdateBanner();
         StateChanged?.Invoke(this);
     }
 
@@ -238,27 +265,20 @@ internal sealed partial class SupportSession : IAsyncDisposable
                 if (reason is not null || _closing) { End(reason ?? "연결을 끊었습니다."); return; }
                 if (_resumeSecret is null) { End("관리자와 연결이 끊겼습니다."); return; }
                 SetState(SessionState.Reconnecting);
-                var giveUp = DateTime.UtcNow + Protocol.ResumeGrace;
-                while (State == SessionState.Reconnecting)
+                try
                 {
-                    try
-                    {
-                        _channel = await OpenAsync(Version, resume: true, _cts.Token);
-                        SetState(SessionState.Connected);
-                    }
-                    catch (Exception) when (_closing) { End("연결을 끊었습니다."); return; }
-                    catch (AuthFailedException e) { End(e.Message); return; }
-                    // A changed certificate or a broken proof ends it; a relay without the admin
-                    // yet, or no network, is tried again until the grace runs out.
-                    catch (InvalidOperationException e) when (e is not RelayRefusedException) { End(e.Message); return; }
-                    catch (Exception e) when (e is IOException or SocketException or OperationCanceledException
-                        or RelayRefusedException or System.Security.Authentication.AuthenticationException)
-                    {
-                        if (DateTime.UtcNow > giveUp) { End("관리자와 연결이 끊겨 다시 잇지 못했습니다."); return; }
-                        try { await Task.Delay(ResumeRetryDelay, _cts.Token); }
-                        catch (OperationCanceledException) { End("연결을 끊었습니다."); return; }
-                    }
+                    _channel = await ResumeAsync(DateTime.UtcNow + Protocol.ResumeGrace, _cts.Token);
                 }
+                catch (Exception) when (_closing) { End("연결을 끊었습니다."); return; }
+                // A changed certificate, a broken proof or the admin's refusal ends it.
+                catch (Exception e) when (e is AuthFailedException || (e is InvalidOperationException && !Retryable(e)))
+                {
+                    End(e.Message);
+                    return;
+                }
+                catch (Exception e) when (Retryable(e)) { End("관리자와 연결이 끊겨 다시 잇지 못했습니다."); return; }
+                SetState(SessionState.Connected);
+                await OnConnectedAsync();
             }
         }
         catch (Exception e) when (e is ProtocolException)
@@ -266,6 +286,25 @@ internal sealed partial class SupportSession : IAsyncDisposable
             End("관리자가 잘못된 데이터를 보내 연결을 끊었습니다.");
         }
     }
+
+    /// <summary>
+    /// 재연결 비밀로 giveUp까지 다시 잇기를 되풀이한다. 중계 서버에 관리자가 아직 없거나 네트워크가 끊긴 것은
+    /// 다시 해 보고, 그 밖의 거절은 그대로 던진다.
+    /// </summary>
+    private async Task<MessageChannel> ResumeAsync(DateTime giveUp, CancellationToken ct)
+    {
+        while (true)
+        {
+            try { return await OpenAsync(Version, resume: true, ct); }
+            catch (Exception e) when (Retryable(e) && !ct.IsCancellationRequested && !_cts.IsCancellationRequested && DateTime.UtcNow < giveUp)
+            {
+                await Task.Delay(ResumeRetryDelay, ct);
+            }
+        }
+    }
+
+    private static bool Retryable(Exception e) => e is IOException or SocketException or OperationCanceledException
+        or RelayRefusedException or System.Security.Authentication.AuthenticationException;
 
     /// <summary>한 연결에서 메시지를 받는다. 끝났으면 그 까닭, 끊겼으면 null.</summary>
     private async Task<string?> PumpAsync(MessageChannel channel)
@@ -306,15 +345,13 @@ internal sealed partial class SupportSession : IAsyncDisposable
         }
     }
 
-    /// <summary>세션 중의 메시지. 화면·제어([F]), 파일([G])이 여기서 갈라진다.</summary>
-    private Task HandleAsync(MessageType type, byte[] payload) => Task.CompletedTask;
-
     private void End(string reason)
     {
         if (State == SessionState.Ended) return;
         EndReason = reason;
         _resumeSecret = null;
         _channel?.Dispose();
+        OnEnded();
         SetState(SessionState.Ended);
     }
 }

@@ -103,6 +103,20 @@ public class PayloadTests
     }
 
     [Fact]
+    public void MonitorMessages_AreFixedSize_AndRefuseASelectionOutsideTheList()
+    {
+        var list = new MonitorListMessage(1, [(0, 0, 1920, 1080), (-1280, 0, 1280, 1024)]);
+        var bytes = list.Encode();
+        Assert.Equal(Protocol.MaxPayloadLength(MessageType.MonitorList), bytes.Length);
+        Assert.Equal(list.Monitors, MonitorListMessage.Decode(bytes).Monitors);
+        bytes[1] = 2;
+        Assert.Throws<ProtocolException>(() => MonitorListMessage.Decode(bytes));
+        Assert.Equal(-1, MonitorListMessage.Decode(new MonitorListMessage(-1, []).Encode()).Selected);
+        Assert.Equal(-1, SelectMonitorMessage.Decode([255]).Index);
+        Assert.Throws<ProtocolException>(() => SelectMonitorMessage.Decode([5]));
+    }
+
+    [Fact]
     public void MaxPayloadLength_KnowsEveryMessageType_AndRefusesUnknownOnes()
     {
         foreach (var type in Enum.GetValues<MessageType>())

@@ -6,12 +6,6 @@ namespace ObvaRio.Tests.Support;
 
 public class SessionTests
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     [Fact]
     public async Task Direct_TheRightKeyReachesTheMessageLoop_AndOnlyTheFirstConnectionAsks()
     {
@@ -82,9 +76,9 @@ public class SessionTests
         var admin = await fx.Admin.NextSessionAsync(SessionFixture.Wait);
         var states = new List<SessionState>();
         session.StateChanged += s => { lock (states) states.Add(s.State); };
-        await Until(() => fx.Admin.Sessions.Count == 1);
+        await SessionFixture.Until(() => fx.Admin.Sessions.Count == 1);
         admin.Drop();
-        await Until(() => admin.Resumes == 1 && session.State == SessionState.Connected);
+        await SessionFixture.Until(() => admin.Resumes == 1 && session.State == SessionState.Connected);
         Assert.Equal([SessionState.Reconnecting, SessionState.Connected], states);
         await session.DisconnectAsync();
         Assert.Equal("bye", await admin.Ended.WaitAsync(SessionFixture.Wait));
