@@ -49,6 +49,8 @@ public sealed record FileFlagMessage(uint Id, bool Flag)
 /// <summary>파일 청크 — 발급 ID 바인딩은 상위층 소관.</summary>
 public sealed record FileChunkMessage(uint Id, ArraySegment<byte> Data)
 {
+    public byte[] Encode() => new PayloadWriter().U32(Id).Bytes(Data).ToArray();
+
     /// <summary>
     /// Unlike the other messages, this one has no End check, because Rest takes every remaining
     /// byte as the chunk data, and an empty chunk is allowed.

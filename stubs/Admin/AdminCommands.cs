@@ -8,7 +8,7 @@ namespace ObvaRio.Admin;
 public static class AdminCommands
 {
     public const string Help = "bye, drop, stream [fps] [quality], stop, move x y, click [left|right|middle] x y, "
-        + "key vk, draw x y x y..., clear, monitor n|all, restart, cad";
+        + "key vk, draw x y x y..., clear, monitor n|all, restart, cad, send 경로, browse [경로], pull 경로";
 
     public static async Task<string> RunAsync(AdminSession session, string line)
     {
@@ -59,6 +59,16 @@ public static class AdminCommands
             case "cad":
                 await session.SendAsync(MessageType.SecureAttention);
                 return "Ctrl+Alt+Del을 보냈습니다";
+            case "send":
+                var path = line.Trim()[4..].Trim();
+                _ = Task.Run(() => session.Files.SendAsync(path));
+                return "보냅니다: " + path;
+            case "browse":
+                await session.SendAsync(MessageType.BrowseRequest, new BrowseRequestMessage(line.Trim()[6..].Trim()).Encode());
+                return "폴더를 물었습니다";
+            case "pull":
+                await session.SendAsync(MessageType.PullRequest, new PullRequestMessage(line.Trim()[4..].Trim()).Encode());
+                return "파일을 가져옵니다";
             default:
                 return "모르는 명령입니다. " + Help;
         }

@@ -31,6 +31,12 @@ public sealed partial class AdminSession
                 _server.Write($"{Name}: 모니터 {list.Monitors.Count}대, 고른 것 {(list.Selected < 0 ? "전체" : list.Selected)}: "
                     + string.Join(", ", list.Monitors.Select(m => $"{m.Width}x{m.Height}@{m.X},{m.Y}")));
                 break;
+            case MessageType.BrowseResponse:
+                var browse = BrowseResponseMessage.Decode(payload);
+                _server.Write(browse.Error.Length > 0 ? $"{browse.Path}: {browse.Error}" : $"{(browse.IsDriveList ? "드라이브" : browse.Path)}:"
+                    + string.Concat(browse.Entries.Select(e => $"\n  {(e.IsDirectory ? "[폴더] " : "")}{e.Name}{(e.IsDirectory ? "" : $" ({FileNameSafety.FormatSize(e.Size)})")}"))
+                    + (browse.Truncated ? "\n  …" : ""));
+                break;
             case MessageType.RestartNotice:
                 _server.Write($"{Name}: 다시 시작 " + RestartNoticeMessage.Decode(payload).Status switch
                 {

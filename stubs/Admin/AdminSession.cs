@@ -21,7 +21,13 @@ public sealed partial class AdminSession
         Hello = hello;
         Secret = secret;
         ResumeId = AuthCrypto.ResumeId(secret);
+        Files = new FileTransferManager((type, payload) => SendAsync(type, payload),
+            Path.Combine(server.DataDir, "received"), _ => Task.FromResult(true));
+        Files.Changed += t => { if (t.IsFinished) _server.Write($"{Name}: {t.FileName} {t.Message}"); };
     }
+
+    /// <summary>파일 전송. 받은 파일은 데이터 폴더의 received에 둔다(묻지 않고 받는다).</summary>
+    public FileTransferManager Files { get; }
 
     public HelloMessage Hello { get; }
     public int Version => Hello.Version;
@@ -57,7 +63,8 @@ public sealed partial class AdminSession
                     channel.Dispose();
                     return;
                 }
-                OnReceived(type, payload);
+                // File messages go through the same manager as the customer's, in arrival order.
+                if (!await Files.HandleAsync(type, payload)) OnReceived(type, payload);
                 _received.Writer.TryWrite((type, payload));
             }
         }

@@ -43,6 +43,15 @@ internal interface ISessionHost
     /// <summary>서비스에 Ctrl+Alt+Del을 부탁한다. 서비스가 띄운 프로그램이 아니면 false.</summary>
     bool SecureAttention();
 
+    /// <summary>받은 파일을 둘 폴더(고객의 다운로드 폴더).</summary>
+    string ReceiveFolder { get; }
+
+    /// <summary>상담원이 보내는 파일을 받을지 고객에게 묻는다(실행 파일이면 경고와 함께).</summary>
+    Task<bool> AcceptFileAsync(IncomingFileOffer offer);
+
+    /// <summary>전송의 진행을 보여 준다(TransferListView.Track).</summary>
+    void TrackTransfer(FileTransferManager manager, FileTransfer transfer);
+
     /// <summary>세션이 사는 동안의 알림(BannerForm). 그 "연결 끊기"가 disconnect를 부른다.</summary>
     IBanner ShowBanner(Action disconnect);
 }

@@ -80,6 +80,7 @@ internal sealed partial class SupportSession
         _capture?.Stop();
         if (_watchingMonitors) _host.MonitorsChanged -= OnMonitorsChanged;
         _host.ClearDrawing(this);
+        _files?.Dispose();
         _banner?.Close();
     }
 
@@ -180,6 +181,4 @@ internal sealed partial class SupportSession
             await SendAsync(MessageType.RestartNotice, new RestartNoticeMessage(RestartNoticeMessage.Failed).Encode());
     }
 
-    /// <summary>파일 메시지([G]).</summary>
-    private Task HandleFileAsync(MessageType type, byte[] payload) => Task.CompletedTask;
 }

@@ -23,6 +23,10 @@ internal sealed class FakeHost : ISessionHost, IInputInjector, IBanner
     public string? BannerText;
     public FakeCapture? Capture;
     public List<SupportSession> Live = [];
+    public bool AcceptFiles = true;
+    public List<IncomingFileOffer> Offers = [];
+    public List<FileTransfer> Tracked = [];
+    public string ReceiveFolder { get; set; } = "";
 
     public Task<bool> ConfirmAdminAsync(byte[] certificateHash, bool changed)
     {
@@ -50,6 +54,12 @@ internal sealed class FakeHost : ISessionHost, IInputInjector, IBanner
     public bool RestartWindows() { Restarts++; return true; }
     public bool SecureAttention() => false;
     public IBanner ShowBanner(Action disconnect) => this;
+    public Task<bool> AcceptFileAsync(IncomingFileOffer offer)
+    {
+        lock (Offers) Offers.Add(offer);
+        return Task.FromResult(AcceptFiles);
+    }
+    public void TrackTransfer(FileTransferManager manager, FileTransfer transfer) { lock (Tracked) if (!Tracked.Contains(transfer)) Tracked.Add(transfer); }
 
     void IInputInjector.Move(MouseMoveMessage m) { lock (Inputs) Inputs.Add(m); }
     void IInputInjector.Button(MouseButtonMessage m) { lock (Inputs) Inputs.Add(m); }
@@ -104,6 +114,7 @@ internal sealed class SessionFixture : IDisposable
     {
         Admin = new AdminServer(Path.Combine(_dir.FullName, "admin"), agentNumber: 7, maxVersion);
         Trust = new AdminTrustStore(Path.Combine(_dir.FullName, "trusted.json"));
+        Host.ReceiveFolder = Directory.CreateDirectory(Path.Combine(_dir.FullName, "Downloads")).FullName;
         if (viaRelay)
         {
             Relay = new RelayStandIn();
@@ -116,6 +127,7 @@ internal sealed class SessionFixture : IDisposable
     }
 
     public AdminServer Admin { get; }
+    public string Root => _dir.FullName;
     public RelayStandIn? Relay { get; }
     public AdminTrustStore Trust { get; }
     public FakeHost Host { get; } = new();
