@@ -8,7 +8,7 @@ namespace ObvaRio.Admin;
 public static class AdminCommands
 {
     public const string Help = "bye, drop, stream [fps] [quality], stop, move x y, click [left|right|middle] x y, "
-        + "key vk, draw x y x y..., clear, monitor n|all, restart, cad, send 경로, browse [경로], pull 경로";
+        + "key vk, draw x y x y..., clear, monitor n|all, restart, cad, send 경로, browse [경로], pull 경로, remove, call PC번호";
 
     public static async Task<string> RunAsync(AdminSession session, string line)
     {
@@ -69,6 +69,9 @@ public static class AdminCommands
             case "pull":
                 await session.SendAsync(MessageType.PullRequest, new PullRequestMessage(line.Trim()[4..].Trim()).Encode());
                 return "파일을 가져옵니다";
+            case "remove":
+                await session.SendAsync(MessageType.DeviceRemove);
+                return "고정 등록을 지우라고 했습니다";
             default:
                 return "모르는 명령입니다. " + Help;
         }

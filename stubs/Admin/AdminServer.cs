@@ -88,6 +88,7 @@ public sealed partial class AdminServer : IDisposable
     /// </summary>
     public async Task<bool> HostInRelayAsync(string host, int port)
     {
+        (_relayHost, _relayPort) = (host, port);
         var first = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         _ = Task.Run(async () =>
         {
@@ -171,6 +172,8 @@ public sealed partial class AdminServer : IDisposable
         var serverNonce = AuthCrypto.NewNonce();
         await channel.SendAsync(MessageType.Challenge, new ChallengeMessage(serverNonce).Encode(), ct);
         (type, payload) = await channel.ReceiveAsync(ct);
+        if (hello.IsDevice)
+            return type == MessageType.DeviceAuth ? await DeviceAuthAsync(channel, hello, DeviceAuthMessage.Decode(payload), serverNonce, ct) : null;
         if (type != MessageType.Auth) return null;
         var proof = AuthMessage.Decode(payload).Proof;
 
@@ -201,9 +204,13 @@ public sealed partial class AdminServer : IDisposable
         var serverProof = AuthCrypto.ServerProof(AccessKey, hello.ClientNonce, serverNonce, CertificateHash);
         await channel.SendAsync(MessageType.AuthResult, new AuthResultMessage(AuthStatus.Ok, serverProof).Encode(), ct);
         await channel.SendAsync(MessageType.ResumeGrant, new ResumeGrantMessage(secret).Encode(), ct);
-        var created = new AdminSession(this, hello, secret);
+        return Started(new AdminSession(this, hello, secret));
+    }
+
+    private AdminSession Started(AdminSession created)
+    {
         lock (_sessions) _sessions.Add(created);
-        Log?.Invoke($"{created.Name} 연결됨 (버전 {hello.Version})");
+        Log?.Invoke($"{created.Name} 연결됨 (버전 {created.Version}{(created.Hello.IsDevice ? ", 고정 PC" : "")})");
         _started.Writer.TryWrite(created);
         return created;
     }

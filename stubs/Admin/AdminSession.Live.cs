@@ -13,6 +13,10 @@ public sealed partial class AdminSession
     {
         switch (type)
         {
+            case MessageType.DeviceRegister:
+                var request = DeviceRegisterMessage.Decode(payload);
+                _ = Task.Run(() => _server.RegisterDeviceAsync(this, request));
+                break;
             case MessageType.Frame:
                 var frame = FrameMessage.Decode(payload);
                 File.WriteAllBytes(LastFramePath, frame.Jpeg.ToArray());

@@ -43,6 +43,16 @@ Console.WriteLine("명령: " + AdminCommands.Help);
 while (Console.ReadLine() is { } line)
 {
     if (line.Trim() == "quit") break;
+    if (line.StartsWith("call ", StringComparison.Ordinal))
+    {
+        try
+        {
+            var status = await server.CallAsync(Convert.FromHexString(line[5..].Trim()));
+            Console.WriteLine("호출: " + RelayRendezvous.DescribeStatus(status));
+        }
+        catch (Exception e) when (e is IOException or FormatException or System.Net.Sockets.SocketException) { Console.WriteLine("실패: " + e.Message); }
+        continue;
+    }
     var session = server.Sessions.LastOrDefault(s => s.Resumable);
     if (session is null)
     {

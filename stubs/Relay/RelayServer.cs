@@ -68,6 +68,12 @@ public sealed partial class RelayServer : IDisposable
                     case RelayRendezvous.RoleGuest:
                         await GuestAsync(net, room);
                         break;
+                    case RelayRendezvous.RoleDevice or RelayRendezvous.RoleDeviceLeaveAuth:
+                        await DeviceAsync(net, room, role);
+                        break;
+                    case RelayRendezvous.RoleCall:
+                        await CallAsync(net, room);
+                        break;
                     case RelayRendezvous.RoleUpdate:
                         await UpdateAsync(net, room);
                         break;

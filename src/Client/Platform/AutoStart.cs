@@ -45,6 +45,7 @@ internal static class AutoStart
     public static string? Enable(AutoStartMode mode)
     {
         if (mode == AutoStartMode.None) return Disable();
+        if (!OperatingSystem.IsWindows()) return "이 운영 체제에서는 자동 실행을 등록할 수 없습니다.";
         var user = SecurityElement.Escape(WindowsIdentity.GetCurrent().Name);
         var xml = $"""
             <?xml version="1.0" encoding="UTF-16"?>

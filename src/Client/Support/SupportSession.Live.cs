@@ -126,6 +126,12 @@ internal sealed partial class SupportSession
                 // The countdown runs beside the loop, so pings and input keep flowing meanwhile.
                 _ = Task.Run(RestartAsync);
                 break;
+            case MessageType.DeviceRegistered:
+                _registered?.TrySetResult(DeviceRegisteredMessage.Decode(payload));
+                break;
+            case MessageType.DeviceRemove when IsDevice:
+                DeviceRemoved?.Invoke(this);
+                break;
             case MessageType.SecureAttention when Version >= Protocol.SecureAttentionVersion:
                 if (_controlAllowed) _host.SecureAttention();
                 break;

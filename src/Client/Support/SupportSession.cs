@@ -34,6 +34,17 @@ internal sealed partial class SupportSession : IAsyncDisposable
     private volatile bool _closing;
     private int _disposed;
     private readonly DateTime? _restartUntil;
+    private readonly DeviceCredentials? _device;
+    private Stream? _paired;
+    private byte[]? _certificateDer;
+
+    /// <summary>중계 서버가 상담원의 호출과 이어 준 고정 PC의 대기 연결 위에서 돈다. 접속 키 대신 DeviceAuth로 증명한다.</summary>
+    public SupportSession(Stream paired, DeviceCredentials device, ISessionHost host)
+        : this(new SessionTarget("", 0, null, ""), host)
+    {
+        _paired = paired;
+        _device = device;
+    }
 
     public SupportSession(SessionTarget target, ISessionHost host, AdminTrustStore? trust = null)
     {
@@ -67,6 +78,12 @@ internal sealed partial class SupportSession : IAsyncDisposable
 
     /// <summary>관리자 인증서의 SHA-256.</summary>
     public byte[]? CertificateHash => _certificateHash;
+
+    /// <summary>관리자 인증서(DER). 고정 등록에서 회사 키와 대기 증명에 쓴다.</summary>
+    public byte[]? CertificateDer => _certificateDer;
+
+    /// <summary>고정 PC의 세션인지.</summary>
+    public bool IsDevice => _device is not null;
 
     public event Action<SupportSession>? StateChanged;
 
@@ -149,9 +166,18 @@ internal sealed partial class SupportSession : IAsyncDisposable
         SslStream? ssl = null;
         try
         {
-            await tcp.ConnectAsync(_target.Host, _target.Port, token);
-            var net = tcp.GetStream();
-            if (_target.Room is { } room)
+            Stream net;
+            // A fixed PC's call arrives already paired by the relay; everything else dials.
+            if (Interlocked.Exchange(ref _paired, null) is { } paired)
+            {
+                net = paired;
+            }
+            else
+            {
+                await tcp.ConnectAsync(_target.Host, _target.Port, token);
+                net = tcp.GetStream();
+            }
+            if (_target.Room is { } room && _device is null)
             {
                 await net.WriteAsync(RelayRendezvous.EncodeHeader(RelayRendezvous.RoleGuest, room), token);
                 var status = new byte[1];
@@ -170,7 +196,13 @@ internal sealed partial class SupportSession : IAsyncDisposable
                 RemoteCertificateValidationCallback = (_, certificate, _, _) => certificate is not null,
             }, token);
             var hash = AuthCrypto.CertificateHash(ssl.RemoteCertificate!);
-            if (resume)
+            _certificateDer = ssl.RemoteCertificate!.GetRawCertData();
+            if (_device is { } device)
+            {
+                if (!AuthCrypto.ProofEquals(hash, device.CertificateHash))
+                    throw new InvalidOperationException("등록한 회사의 관리자가 아니어서 연결하지 않습니다.");
+            }
+            else if (resume)
             {
                 if (!AuthCrypto.ProofEquals(hash, _certificateHash!))
                     throw new InvalidOperationException("관리자 인증서가 바뀌어 다시 연결하지 않습니다.");
@@ -224,7 +256,7 @@ internal sealed partial class SupportSession : IAsyncDisposable
     {
         var clientNonce = AuthCrypto.NewNonce();
         var hello = new HelloMessage(version, clientNonce, Environment.MachineName, Environment.UserName,
-            resume ? AuthCrypto.ResumeId(_resumeSecret!) : []);
+            resume ? AuthCrypto.ResumeId(_resumeSecret!) : []) { DeviceId = _device?.DeviceId ?? [] };
         await channel.SendAsync(MessageType.Hello, hello.Encode(), token);
 
         var (type, payload) = await channel.ReceiveAsync(token);
@@ -232,6 +264,17 @@ internal sealed partial class SupportSession : IAsyncDisposable
         if (type == MessageType.AuthResult)
             throw new AuthFailedException(Refusal(AuthResultMessage.Decode(payload).Status));
         var serverNonce = ChallengeMessage.Decode(Expect(type, MessageType.Challenge, payload)).ServerNonce;
+        if (_device is { } device)
+        {
+            // A fixed PC proves itself with its key and the company's ticket; the admin is already
+            // proved by the certificate registered with it.
+            await channel.SendAsync(MessageType.DeviceAuth, new DeviceAuthMessage(device.PublicKey, device.Ticket,
+                FixedDevice.SignDeviceAuth(device.Key, clientNonce, serverNonce, hash)).Encode(), token);
+            (type, payload) = await channel.ReceiveAsync(token);
+            var status = AuthResultMessage.Decode(Expect(type, MessageType.AuthResult, payload)).Status;
+            if (status != AuthStatus.Ok) throw new AuthFailedException(status);
+            return;
+        }
         var proof = resume
             ? AuthCrypto.ResumeClientProof(_resumeSecret!, clientNonce, serverNonce, hash)
             : AuthCrypto.ClientProof(_target.AccessKey, clientNonce, serverNonce, hash);
@@ -263,7 +306,8 @@ internal sealed partial class SupportSession : IAsyncDisposable
             {
                 var reason = await PumpAsync(_channel!);
                 if (reason is not null || _closing) { End(reason ?? "연결을 끊었습니다."); return; }
-                if (_resumeSecret is null) { End("관리자와 연결이 끊겼습니다."); return; }
+                // A fixed PC's session cannot be dialled again: its standby waits for the next call.
+                if (_resumeSecret is null || _device is not null) { End("관리자와 연결이 끊겼습니다."); return; }
                 SetState(SessionState.Reconnecting);
                 try
                 {
@@ -361,3 +405,6 @@ internal sealed class RelayRefusedException(byte status) : InvalidOperationExcep
 {
     public byte Status { get; } = status;
 }
+
+/// <summary>고정 PC의 증명 재료: 등록 번호, 공개키(SubjectPublicKeyInfo), 회사가 서명한 티켓, 개인키, 등록한 관리자 인증서의 해시.</summary>
+internal sealed record DeviceCredentials(byte[] DeviceId, byte[] PublicKey, byte[] Ticket, System.Security.Cryptography.ECDsa Key, byte[] CertificateHash);
