@@ -107,7 +107,7 @@ public class LiveTests
         Assert.Equal(("127.0.0.1", fx.Relay!.Port, fx.Admin.Room), (state.Host, state.Port, state.RoomId));
         Assert.Equal(fx.Admin.CertificateHash, state.CertificateHash);
         Assert.Equal(admin.Secret, state.Secret);
-        Assert.Equal(1, fx.Host.Restarts);
+        await SessionFixture.Until(() => fx.Host.Restarts == 1);
 
         // The old process is gone after a restart; the new one comes back with the saved state alone.
         admin.Drop();
