@@ -628,7 +628,7 @@ sealed partial class SettingsForm : Form
     /// Only exceptions that carry user-facing text show their message. Timeouts, socket and TLS
     /// failures get fixed wording.
     /// </summary>
-    private static string DescribeError(Exception ex) =>
+    internal static string DescribeError(Exception ex) =>
         ex switch
         {
             AuthFailedException or ProtocolException or InvalidOperationException => ex.Message,
