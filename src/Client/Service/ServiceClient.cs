@@ -49,9 +49,12 @@ internal static class ServiceClient
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
     }
 
-    /// <summary>서비스가 이 사용자 세션에 프로그램을 띄운다. 띄웠으면 true.</summary>
+    /// <summary>
+    /// 서비스가 이 사용자 세션에 프로그램을 띄운다. 띄웠으면 true. 막 설치했거나 업데이트 뒤 다시 시작하는 서비스를
+    /// timeout까지 기다린다.
+    /// </summary>
     public static bool Launch(string arguments, TimeSpan timeout)
-        => Request(ServiceCommand.Launch, arguments, timeout).Ok;
+        => Request(ServiceCommand.Launch, arguments, timeout, connectTimeout: timeout).Ok;
 
     /// <summary>받은 업데이트 파일을 서비스가 검증해 설치한다. 설치했으면 "", 아니면 그 이유.</summary>
     public static string InstallUpdate(string packagePath)
@@ -70,12 +73,13 @@ internal static class ServiceClient
     /// <summary>Ctrl+Alt+Del을 서비스에 부탁한다.</summary>
     public static bool SecureAttention() => Request(ServiceCommand.SecureAttention, "", TimeSpan.FromSeconds(5)).Ok;
 
-    private static (bool Ok, int Value, string Message) Request(ServiceCommand command, string argument, TimeSpan timeout)
+    private static (bool Ok, int Value, string Message) Request(ServiceCommand command, string argument, TimeSpan timeout,
+        TimeSpan? connectTimeout = null)
     {
         try
         {
             using var pipe = new NamedPipeClientStream(".", ServiceInfo.PipeName, PipeDirection.InOut);
-            pipe.Connect(ConnectTimeout);
+            pipe.Connect(connectTimeout ?? ConnectTimeout);
             // Pipe streams have no read timeout, so the deadline disposes the pipe instead, which
             // ends a blocked read with an exception.
             using var deadline = new CancellationTokenSource(timeout);
