@@ -78,9 +78,6 @@ public sealed partial class RelayServer
             }
         }
         catch (Exception e) when (e is ProtocolException or CryptographicException) { }
-        lock (_rooms)
-            if (deviceId is not null && _removedDevices.Contains(Convert.ToHexString(deviceId)))
-                deviceId = null;
         if (deviceId is null)
         {
             await net.WriteAsync(new[] { RelayRendezvous.StatusNotAllowed }, _cts.Token);
@@ -93,6 +90,7 @@ public sealed partial class RelayServer
             {
                 _removedDevices.Add(Convert.ToHexString(deviceId));
                 standing = _rooms.GetValueOrDefault(room, []).Where(w => w.DeviceId is { } d && d.SequenceEqual(deviceId)).ToArray();
+                foreach (var waiter in standing) _rooms[room].Remove(waiter);
             }
             foreach (var waiter in standing) waiter.Stream.Dispose();
             await net.WriteAsync(new[] { RelayRendezvous.StatusOk }, _cts.Token);
@@ -158,10 +156,21 @@ public sealed partial class RelayServer
     private async Task WaitAsync(Stream net, string room, byte[]? deviceId)
     {
         var waiter = new Waiter(net, deviceId);
+        bool removed;
         lock (_rooms)
         {
-            if (!_rooms.TryGetValue(room, out var list)) _rooms[room] = list = [];
-            list.Add(waiter);
+            // Checked with the add under one lock, so a PC that left in between cannot stand again.
+            removed = deviceId is not null && _removedDevices.Contains(Convert.ToHexString(deviceId));
+            if (!removed)
+            {
+                if (!_rooms.TryGetValue(room, out var list)) _rooms[room] = list = [];
+                list.Add(waiter);
+            }
+        }
+        if (removed)
+        {
+            await net.WriteAsync(new[] { RelayRendezvous.StatusNotAllowed }, _cts.Token);
+            return;
         }
         await net.WriteAsync(new[] { RelayRendezvous.StatusOk }, _cts.Token);
         var probe = new byte[1];

@@ -114,7 +114,7 @@ public class LiveTests
         // Connecting at all proves the resume: it carries no access key, only the saved secret.
         await using var resumed = new SupportSession(state, fx.Host, fx.Trust);
         await resumed.ConnectAsync();
-        Assert.True(admin.Resumes >= 1);
+        await SessionFixture.Until(() => admin.Resumes >= 1);
         Assert.Equal(7, resumed.AgentNumber);
     }
 
