@@ -76,9 +76,6 @@ internal sealed partial class SupportSession : IAsyncDisposable
     /// <summary>맞춘 프로토콜 버전.</summary>
     public int Version { get; private set; } = Protocol.Version;
 
-    /// <summary>관리자 인증서의 SHA-256.</summary>
-    public byte[]? CertificateHash => _certificateHash;
-
     /// <summary>관리자 인증서(DER). 고정 등록에서 회사 키와 대기 증명에 쓴다.</summary>
     public byte[]? CertificateDer => _certificateDer;
 
