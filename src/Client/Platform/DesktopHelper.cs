@@ -86,6 +86,8 @@ internal static class DesktopHelper
     {
         var desktop = OpenInputDesktop(0, false, GENERIC_ALL);
         if (desktop == 0) return null;
+        // CloseDesktop fails on a desktop that is still the thread's own, so the thread goes back first.
+        var previous = GetThreadDesktop(GetCurrentThreadId());
         nint screen = 0, memory = 0, dib = 0;
         try
         {
@@ -114,6 +116,7 @@ internal static class DesktopHelper
             if (dib != 0) DeleteObject(dib);
             if (memory != 0) DeleteDC(memory);
             if (screen != 0) ReleaseDC(0, screen);
+            SetThreadDesktop(previous);
             CloseDesktop(desktop);
         }
     }

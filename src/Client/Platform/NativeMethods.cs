@@ -162,6 +162,12 @@ internal static class NativeMethods
     [DllImport("user32.dll", SetLastError = true)]
     public static extern bool CloseDesktop(nint desktop);
 
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern nint GetThreadDesktop(uint threadId);
+
+    [DllImport("kernel32.dll")]
+    public static extern uint GetCurrentThreadId();
+
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern bool GetUserObjectInformationW(nint obj, int index, char[] info, int length, out int needed);
 

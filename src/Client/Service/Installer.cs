@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Microsoft.Win32;
+using ObvaRio.Client.Network;
 using ObvaRio.Client.Platform;
 using ObvaRio.Common;
 
@@ -36,6 +37,7 @@ internal static class Installer
             CopyProgram(AppContext.BaseDirectory, ServiceInfo.InstallDir);
             var serviceError = RegisterService();
             if (serviceError is not null) return serviceError;
+            AllowServiceSas();
             WriteUninstallEntry(ObvaRio.Shared.UpdateManifest.Describe(AutoUpdater.CurrentVersion));
             return StartService();
         }
@@ -80,13 +82,17 @@ internal static class Installer
             if (!interactive) return "관리자 권한이 필요합니다";
             try
             {
-                using var process = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--remove-service")
+                // The elevated run is told this process's id: it leaves it running to show the result, and the
+                // install folder goes after it has exited.
+                using var process = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, $"--remove-service {Environment.ProcessId}")
                 {
                     UseShellExecute = true,
                     Verb = "runas",
                 });
                 process?.WaitForExit();
-                return process?.ExitCode == 0 ? null : "서비스를 지우지 못했습니다";
+                if (process?.ExitCode != 0) return "서비스를 지우지 못했습니다";
+                ForgetUser();
+                return null;
             }
             catch (Win32Exception e)
             {
@@ -96,6 +102,9 @@ internal static class Installer
 
         var error = StopService() ?? DeleteService();
         if (error is not null) return error;
+        ForgetUser();
+        var caller = CallerId();
+        EndOtherCopies(caller);
         try
         {
             // A setup program's entry belongs to its own uninstaller, which removes it.
@@ -103,7 +112,7 @@ internal static class Installer
                 Registry.LocalMachine.DeleteSubKeyTree(ServiceInfo.UninstallKey, throwOnMissingSubKey: false);
             if (Directory.Exists(ServiceInfo.ServiceDataDir))
                 Directory.Delete(ServiceInfo.ServiceDataDir, recursive: true);
-            DeleteInstallDir();
+            DeleteInstallDir(caller);
             return null;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException)
@@ -170,22 +179,79 @@ internal static class Installer
         AutoUpdater.ReplaceFiles(source, target);
     }
 
-    /// <summary>설치 폴더를 지운다. 지금 도는 자신은 끝난 뒤 cmd가 지운다.</summary>
-    private static void DeleteInstallDir()
+    /// <summary>
+    /// 설치 폴더를 지운다. 거기서 도는 자신과 제거를 부른 프로세스(caller)가 있으면 PowerShell이 그 둘이
+    /// 끝나기를 기다렸다가 지운다.
+    /// </summary>
+    private static void DeleteInstallDir(int caller)
     {
         if (!Directory.Exists(ServiceInfo.InstallDir)) return;
-        if (!ServiceInfo.RunningFromInstallDir)
+        if (!ServiceInfo.RunningFromInstallDir && caller == 0)
         {
             Directory.Delete(ServiceInfo.InstallDir, recursive: true);
             return;
         }
-        Process.Start(new ProcessStartInfo("cmd.exe",
-            $"/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"{ServiceInfo.InstallDir}\"")
+        var ids = caller == 0 ? $"{Environment.ProcessId}" : $"{Environment.ProcessId},{caller}";
+        var start = new ProcessStartInfo("powershell.exe")
         {
             UseShellExecute = false,
             CreateNoWindow = true,
             WorkingDirectory = Path.GetTempPath(),
-        })?.Dispose();
+        };
+        // Get-Process drops the ids that have already exited, so Wait-Process waits only for those still running.
+        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-Command",
+                     $"Get-Process -Id {ids} -ErrorAction SilentlyContinue | Wait-Process; " +
+                     $"Remove-Item -LiteralPath '{ServiceInfo.InstallDir.Replace("'", "''")}' -Recurse -Force" })
+            start.ArgumentList.Add(argument);
+        Process.Start(start)?.Dispose();
+    }
+
+    /// <summary>--remove-service 뒤에 붙은, 제거를 부른 --uninstall 프로세스의 id. 없으면 0.</summary>
+    private static int CallerId()
+    {
+        var args = Environment.GetCommandLineArgs();
+        var at = Array.IndexOf(args, "--remove-service");
+        return at >= 0 && at + 1 < args.Length && int.TryParse(args[at + 1], out var id) ? id : 0;
+    }
+
+    /// <summary>
+    /// 설치 폴더에서 도는 다른 사본(서비스가 띄운 고객 프로그램, 작업 표시줄 아이콘)을 끝낸다. 남아 있으면 고정
+    /// PC가 계속 상담원을 받고 폴더도 지워지지 않는다. 제거를 부른 프로세스는 결과를 보여 주도록 남긴다.
+    /// </summary>
+    private static void EndOtherCopies(int caller)
+    {
+        // Copies that run as another user open only with the debug privilege that an elevated admin holds.
+        try { Process.EnterDebugMode(); } catch (Win32Exception) { }
+        foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ServiceInfo.ExeName)))
+        {
+            using (p)
+            try
+            {
+                if (p.Id == Environment.ProcessId || p.Id == caller) continue;
+                if (!string.Equals(p.MainModule?.FileName, ServiceInfo.InstalledExe, StringComparison.OrdinalIgnoreCase)) continue;
+                p.Kill();
+                p.WaitForExit(5000);
+            }
+            catch (Exception e) when (e is Win32Exception or InvalidOperationException) { }
+        }
+    }
+
+    /// <summary>이 사용자의 자동 실행 작업과 남은 다시 시작 연결. 두면 지워진 프로그램을 띄우려 한다.</summary>
+    private static void ForgetUser()
+    {
+        AutoStart.Disable();
+        RestartResume.Delete();
+    }
+
+    /// <summary>
+    /// 서비스의 SendSAS(Ctrl+Alt+Del)는 정책 SoftwareSASGeneration이 서비스를 허용할 때(1, 3)만 통한다.
+    /// 없거나 0이면 1로, 2(접근성 앱만)면 3으로 바꾼다.
+    /// </summary>
+    private static void AllowServiceSas()
+    {
+        using var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System");
+        var value = key.GetValue("SoftwareSASGeneration") as int? ?? 0;
+        if (value is 0 or 2) key.SetValue("SoftwareSASGeneration", value | 1, RegistryValueKind.DWord);
     }
 
     private static string? RegisterService()

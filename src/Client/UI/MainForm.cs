@@ -86,8 +86,9 @@ sealed partial class MainForm : Form, ISessionHost
             SetStatus(_startupMessage);
             if (!Visible) _tray.ShowBalloonTip(8000, "ObvaRio", _startupMessage, ToolTipIcon.Info);
         }
-        if (Environment.GetCommandLineArgs().Contains(RestartResume.AfterRestartArg))
-            _ = ResumeAfterRestartAsync();
+        // The logon task and the service start this program without --after-restart, so a saved state is
+        // resumed whatever the command line; Take returns null when there is none.
+        _ = ResumeAfterRestartAsync();
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e)
@@ -170,7 +171,7 @@ sealed partial class MainForm : Form, ISessionHost
         }
     }
 
-    /// <summary>Windows를 다시 시작하기 전의 세션에 다시 붙는다(--after-restart).</summary>
+    /// <summary>Windows를 다시 시작하기 전의 세션이 저장돼 있으면 다시 붙는다.</summary>
     private async Task ResumeAfterRestartAsync()
     {
         if (RestartResume.Take() is not { } state) return;
