@@ -12,13 +12,13 @@ public sealed class FileTransferManager : IDisposable
     public const int ChunkSize = 64 * 1024;
     public const long MaxFileSize = 4L * 1024 * 1024 * 1024;
     private static readonly TimeSpan NotifyGap = TimeSpan.FromMilliseconds(200);
-    /// <summary>이쪽이 보내는 전송의 번호는 위쪽 비트를 켜 상대의 번호와 겹치지 않게 한다.</summary>
+    /// <summary>이쪽이 보내는 전송의 첫 번호 앞. 상대도 같은 번호를 쓸 수 있어, 전송은 번호와 방향으로 찾는다.</summary>
     private const uint OwnIdBase = 0x8000_0000;
 
     private readonly Func<MessageType, byte[], Task> _send;
     private readonly string _receiveFolder;
     private readonly Func<IncomingFileOffer, Task<bool>> _askAccept;
-    private readonly Dictionary<uint, FileTransfer> _transfers = [];
+    private readonly Dictionary<(uint Id, TransferDirection Direction), FileTransfer> _transfers = [];
     private uint _nextId = OwnIdBase;
 
     /// <param name="send">세션에 메시지를 보낸다.</param>
@@ -81,7 +81,7 @@ public sealed class FileTransferManager : IDisposable
         lock (_transfers)
         {
             transfer = new FileTransfer(++_nextId, TransferDirection.Outgoing, info.Name, info.Length) { LocalPath = info.FullName };
-            _transfers[transfer.Id] = transfer;
+            _transfers[(transfer.Id, TransferDirection.Outgoing)] = transfer;
         }
         try
         {
@@ -132,7 +132,7 @@ public sealed class FileTransferManager : IDisposable
         lock (_transfers)
         {
             // An id that is already in use cannot be told apart from the other transfer, so it is refused.
-            if (!_transfers.TryAdd(offer.Id, transfer))
+            if (!_transfers.TryAdd((offer.Id, TransferDirection.Incoming), transfer))
             {
                 _ = _send(MessageType.FileAccept, new FileFlagMessage(offer.Id, false).Encode());
                 return;
@@ -219,10 +219,12 @@ public sealed class FileTransferManager : IDisposable
         }
     }
 
+    /// <summary>방향이 없으면(FileCancel) 받는 전송을 먼저, 다음에 보내는 전송을 찾는다.</summary>
     private FileTransfer? Find(uint id, TransferDirection? direction)
     {
         lock (_transfers)
-            return _transfers.TryGetValue(id, out var t) && (direction is null || t.Direction == direction) ? t : null;
+            return direction is { } d ? _transfers.GetValueOrDefault((id, d))
+                : _transfers.GetValueOrDefault((id, TransferDirection.Incoming)) ?? _transfers.GetValueOrDefault((id, TransferDirection.Outgoing));
     }
 
     /// <summary>전송을 끝낸다: 멈추고, 임시 파일을 지우고, tell이면 상대에게 FileCancel을 보낸다.</summary>

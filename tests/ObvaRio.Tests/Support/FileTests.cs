@@ -99,15 +99,28 @@ public class FileTests
     }
 
     [Fact]
-    public async Task TheCustomer_SendsAFile()
+    public async Task AfterTheCounselorSendsAFile_TheCustomerSendsOne_AndAPullArrives()
     {
         using var fx = new SessionFixture();
         var admin = await Connect(fx);
+        // Both sides number their own transfers alike; the ids meet and must not be taken for each other.
+        var offered = RandomNumberGenerator.GetBytes(1000);
+        File.WriteAllBytes(Path.Combine(fx.Root, "offer.bin"), offered);
+        Assert.Equal(TransferState.Completed, (await admin.Files.SendAsync(Path.Combine(fx.Root, "offer.bin"))).State);
+        Assert.Equal(offered, File.ReadAllBytes(Path.Combine(fx.Host.ReceiveFolder, "offer.bin")));
+
         var path = Path.Combine(fx.Root, "screenshot.png");
         var data = RandomNumberGenerator.GetBytes(150_000);
         File.WriteAllBytes(path, data);
         var sent = await fx.Host.Live[0].Files.SendAsync(path);
         Assert.Equal(TransferState.Completed, sent.State);
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(fx.Admin.DataDir, "received", "screenshot.png")));
+
+        var pulled = RandomNumberGenerator.GetBytes(500);
+        File.WriteAllBytes(Path.Combine(fx.Root, "pull-me.bin"), pulled);
+        await admin.SendAsync(MessageType.PullRequest, new PullRequestMessage(Path.Combine(fx.Root, "pull-me.bin")).Encode());
+        var received = Path.Combine(fx.Admin.DataDir, "received", "pull-me.bin");
+        await SessionFixture.Until(() => File.Exists(received));
+        Assert.Equal(pulled, File.ReadAllBytes(received));
     }
 }
