@@ -50,12 +50,12 @@ public sealed partial class AdminServer
     /// 중계 서버에서 대기 중인 고정 PC를 부른다(RoleCall, FixedDevice의 상담원 증명). 이어지면 그 세션을 받는다.
     /// 중계 서버의 상태를 돌려준다.
     /// </summary>
-    public async Task<byte> CallAsync(byte[] deviceId, string? relayHost = null, int relayPort = 0)
+    public async Task<byte> CallAsync(byte[] deviceId)
     {
         var tcp = new TcpClient { NoDelay = true };
         try
         {
-            await tcp.ConnectAsync(relayHost ?? _relayHost ?? "127.0.0.1", relayPort > 0 ? relayPort : _relayPort, _cts.Token);
+            await tcp.ConnectAsync(_relayHost ?? "127.0.0.1", _relayPort, _cts.Token);
             var net = tcp.GetStream();
             var room = FixedDevice.RoomId(CertificateHash);
             await net.WriteAsync(RelayRendezvous.EncodeHeader(RelayRendezvous.RoleCall, room), _cts.Token);

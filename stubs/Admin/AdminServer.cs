@@ -45,9 +45,9 @@ public sealed partial class AdminServer : IDisposable
     public byte[] CertificateHash { get; }
     public string SecurityCode => AuthCrypto.SecurityCode(CertificateHash);
     public int AgentNumber { get; }
-    public string AccessKey { get; set; }
+    public string AccessKey { get; }
     /// <summary>이보다 높은 버전의 Hello에는 VersionMismatch로 답한다.</summary>
-    public int MaxVersion { get; set; }
+    public int MaxVersion { get; }
     /// <summary>중계 서버에서 기다리는 방: 보안 코드 + 접속 키의 상담원 두 자리.</summary>
     public string Room => RelayRendezvous.RoomId(SecurityCode, AccessKey[..AuthCrypto.AgentDigits]);
     public int Port { get; private set; }

@@ -27,7 +27,13 @@ if (password.Length == 0)
 }
 
 Directory.CreateDirectory(dataDir);
-var data = new RelayData(dataDir, password);
+RelayData data;
+try { data = new RelayData(dataDir, password); }
+catch (System.Security.Cryptography.CryptographicException)
+{
+    Console.Error.WriteLine("이 비밀번호로는 operator.pem을 열 수 없습니다.");
+    return 2;
+}
 using var server = new RelayServer(data, port, standby);
 Console.WriteLine($"중계 서버 대역: 127.0.0.1:{server.Port}{(standby ? " (대기)" : "")}, 데이터 {Path.GetFullPath(dataDir)}");
 Console.Write("운영사 공개키: " + RelayIdentityFactory.OperatorPubLine(data.OperatorKey));

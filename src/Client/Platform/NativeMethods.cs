@@ -101,13 +101,9 @@ internal static class NativeMethods
     public const uint MAPVK_VK_TO_VSC = 0;
 
     public const uint DESKTOP_READOBJECTS = 0x0001;
-    public const uint DESKTOP_SWITCHDESKTOP = 0x0100;
     public const uint GENERIC_ALL = 0x10000000;
     public const int UOI_NAME = 2;
     public const int DIB_RGB_COLORS = 0;
-    public const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
-    public const uint TOKEN_QUERY = 0x8;
-    public const int TokenElevation = 20;
 
     [DllImport("user32.dll")]
     public static extern nint GetDC(nint hwnd);
@@ -176,16 +172,4 @@ internal static class NativeMethods
 
     [DllImport("user32.dll")]
     public static extern uint GetWindowThreadProcessId(nint hwnd, out int processId);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    public static extern nint OpenProcess(uint access, bool inherit, int processId);
-
-    [DllImport("kernel32.dll")]
-    public static extern bool CloseHandle(nint handle);
-
-    [DllImport("advapi32.dll", SetLastError = true)]
-    public static extern bool OpenProcessToken(nint process, uint access, out nint token);
-
-    [DllImport("advapi32.dll", SetLastError = true)]
-    public static extern bool GetTokenInformation(nint token, int infoClass, out int value, int length, out int returned);
 }

@@ -32,7 +32,6 @@ internal static class ServiceNative
     public const uint DELETE = 0x10000;
     public const uint SERVICE_AUTO_START = 2;
     public const uint SERVICE_ERROR_NORMAL = 1;
-    public const uint SERVICE_NO_CHANGE = 0xFFFFFFFF;
     public const uint SERVICE_CONFIG_DESCRIPTION = 1;
     public const uint SERVICE_CONFIG_FAILURE_ACTIONS = 2;
     public const uint SERVICE_CONFIG_FAILURE_ACTIONS_FLAG = 4;
@@ -54,6 +53,7 @@ internal static class ServiceNative
     public const int TokenSessionId = 12;
     public const int TokenElevationType = 18;
     public const int TokenLinkedToken = 19;
+    public const int TokenElevation = 20;
     public const int TokenIntegrityLevel = 25;
     public const int TokenElevationTypeLimited = 3;
     public const uint SE_GROUP_INTEGRITY = 0x20;

@@ -19,9 +19,6 @@ internal sealed partial class SupportSession
     /// <summary>"상담원 07"처럼 고객에게 보일 이름.</summary>
     public string AgentLabel => new AgentInfoMessage(AgentNumber, "").Label;
 
-    /// <summary>고객이 상담원의 제어를 허용했는지. 허용한 동안만 입력을 넣는다.</summary>
-    public bool ControlAllowed => _controlAllowed;
-
     public void SetControlAllowed(bool allowed)
     {
         if (_controlAllowed == allowed) return;

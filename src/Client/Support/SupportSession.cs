@@ -398,10 +398,7 @@ internal sealed partial class SupportSession : IAsyncDisposable
 }
 
 /// <summary>중계 서버가 연결을 거절했다(상태 바이트). 글은 RelayRendezvous.DescribeStatus의 것이다.</summary>
-internal sealed class RelayRefusedException(byte status) : InvalidOperationException(RelayRendezvous.DescribeStatus(status))
-{
-    public byte Status { get; } = status;
-}
+internal sealed class RelayRefusedException(byte status) : InvalidOperationException(RelayRendezvous.DescribeStatus(status));
 
 /// <summary>고정 PC의 증명 재료: 등록 번호, 공개키(SubjectPublicKeyInfo), 회사가 서명한 티켓, 개인키, 등록한 관리자 인증서의 해시.</summary>
 internal sealed record DeviceCredentials(byte[] DeviceId, byte[] PublicKey, byte[] Ticket, System.Security.Cryptography.ECDsa Key, byte[] CertificateHash);

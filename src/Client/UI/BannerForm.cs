@@ -10,7 +10,7 @@ namespace ObvaRio.Client.UI;
 /// 창 대신 시스템 트레이 아이콘(빨간 점이 붙은 아이콘)으로 표시하고, 연결 끊기는 트레이 메뉴에 둔다.
 /// 표시할 때 풍선 알림을 띄우고, 문구가 바뀌면 도배 방지로 30초에 한 번만 다시 띄운다.
 /// </remarks>
-sealed class BannerForm : ObvaRio.Client.Support.IBanner
+sealed class BannerForm
 {
     const string Title = "ObvaRio";
     static readonly TimeSpan NoticeGap = TimeSpan.FromSeconds(30);

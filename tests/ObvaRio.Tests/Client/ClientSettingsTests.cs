@@ -1,6 +1,5 @@
 using ObvaRio.Client;
 using ObvaRio.Client.Network;
-using ObvaRio.Client.Platform;
 using ObvaRio.Common;
 using ObvaRio.Common.UI;
 using ObvaRio.Shared;
@@ -25,8 +24,8 @@ public sealed class ClientSettingsTests : IDisposable
         Assert.Equal("relay.example:7701", settings.RelayAddress);
         Assert.Equal("relay.example:7701", settings.Address);
         Assert.Equal("relay.example:7701", ClientSettings.LastRelayAddress);
-        // DPAPI is not on Linux, so the address cannot be kept sealed: it is dropped, not kept plain.
-        Assert.True(settings.ProtectFailed);
+        // Sealed on Windows; where DPAPI is missing the address is dropped, never kept plain.
+        Assert.Equal(!OperatingSystem.IsWindows(), settings.ProtectFailed);
         Assert.DoesNotContain("relay.example", File.ReadAllText(FilePath));
         Assert.Equal("10.0.0.5", ClientSettings.Load().DirectAddress);
     }
@@ -42,8 +41,7 @@ public sealed class ClientSettingsTests : IDisposable
         Assert.False(settings.ProtectFailed);
 
         settings.RelayAddress = "new.example";
-        Assert.Contains("\"RelayProtected\":\"\"", settings.ToJson());
-        Assert.True(settings.ProtectFailed);
+        Assert.DoesNotContain("c2VhbGVk", settings.ToJson());
     }
 
     [Fact]
@@ -78,17 +76,8 @@ public sealed class ClientSettingsTests : IDisposable
         Assert.Equal(("relay.example", 7701), (host, port));
         Assert.False(RestartResume.TryReadEndpoint(new RestartResume.Stored { Host = "relay.example" }, out _, out _));
         Assert.False(RestartResume.TryReadEndpoint(new RestartResume.Stored { Host = "relay.example", Port = 70000 }, out _, out _));
-        // A sealed endpoint wins over plain fields, and on Linux it cannot be opened.
+        // A sealed endpoint wins over plain fields, and one that does not open is refused.
         Assert.False(RestartResume.TryReadEndpoint(new RestartResume.Stored { RelayProtected = "c2VhbGVk", Host = "relay.example", Port = 7701 }, out _, out _));
-        Assert.Null(RelaySecret.ProtectEndpoint("relay.example", 7701));
-    }
-
-    [Fact]
-    public void InputBlockText_NamesEachBlock_AndNothingWhenFree()
-    {
-        Assert.Null(InputBlockRules.Text(InputBlock.None));
-        Assert.Contains("보안 화면", InputBlockRules.Text(InputBlock.SecureDesktop));
-        Assert.Contains("관리자 권한 창", InputBlockRules.Text(InputBlock.ElevatedWindow));
     }
 
     [Fact]

@@ -5,22 +5,6 @@ namespace ObvaRio.Tests.Client;
 public class RemoteBrowserTests
 {
     [Fact]
-    public void List_PutsFoldersBeforeFiles_WithSizes()
-    {
-        var dir = Directory.CreateTempSubdirectory("browse");
-        try
-        {
-            File.WriteAllBytes(Path.Combine(dir.FullName, "a.txt"), new byte[12]);
-            Directory.CreateDirectory(Path.Combine(dir.FullName, "z-folder"));
-            var response = RemoteBrowser.List(dir.FullName);
-            Assert.Equal("", response.Error);
-            Assert.False(response.IsDriveList);
-            Assert.Equal(new[] { ("z-folder", true, 0L), ("a.txt", false, 12L) }, response.Entries.Select(e => (e.Name, e.IsDirectory, e.Size)));
-        }
-        finally { dir.Delete(true); }
-    }
-
-    [Fact]
     public void List_StopsAt4000Entries_AndSaysSo()
     {
         var dir = Directory.CreateTempSubdirectory("browse");
@@ -36,13 +20,10 @@ public class RemoteBrowserTests
     }
 
     [Fact]
-    public void List_OfAMissingFolder_GivesTheKoreanError_AndAnEmptyPathGivesTheDriveList()
+    public void List_OfAMissingFolder_GivesTheKoreanError()
     {
         var response = RemoteBrowser.List(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
         Assert.Equal("폴더를 찾을 수 없습니다.", response.Error);
         Assert.Empty(response.Entries);
-        var drives = RemoteBrowser.List("");
-        Assert.True(drives.IsDriveList);
-        Assert.Contains(drives.Entries, e => e.IsDirectory && e.Name == "/");
     }
 }

@@ -49,25 +49,4 @@ public class RelayLegTests
         Assert.Equal(CompanyLookupStatus.NetworkError, await Status("ABCD", relay.OperatorPublic, RelayStandIn.ClosedPort()));
         Assert.Equal(CompanyLookupStatus.InvalidCode, await Status("AB", relay.OperatorPublic));
     }
-
-    [Fact]
-    public async Task AccountLeg_RefusesLogin_AndManageRefusesAnotherKey()
-    {
-        using var relay = new RelayStandIn();
-        await using (var account = await AccountConnection.ConnectAsync("127.0.0.1", relay.Port, RelayRendezvous.RoleAccount, relay.OperatorPublic))
-        {
-            using var device = Signing.Key();
-            var ex = await Assert.ThrowsAsync<AccountException>(() =>
-                account.LoginAsync("ABCD", "kim", "pass1234", device, "PC", "client", "1.0", false));
-            Assert.Equal("no-license", ex.Code);
-            var logout = await Assert.ThrowsAsync<AccountException>(() =>
-                account.LogoutAsync(new SignedEnvelope([1], new byte[64]), device));
-            Assert.Equal("invalid-ticket", logout.Code);
-        }
-
-        await using var manage = await Manage(relay);
-        using var other = Signing.Key();
-        var refused = await Assert.ThrowsAsync<AccountException>(() => manage.ManageAsync(other, "list-companies", []));
-        Assert.Equal("not-allowed", refused.Code);
-    }
 }

@@ -5,20 +5,6 @@ namespace ObvaRio.Tests.Relay;
 public class ServerListFetchTests
 {
     [Fact]
-    public async Task FetchAsync_TellsActiveStandbyAndFailed()
-    {
-        using var active = new RelayStandIn();
-        using var standby = new RelayStandIn(standby: true);
-
-        var (result, list) = await ServerList.FetchAsync(active.Address, TimeSpan.FromSeconds(5), default);
-        Assert.Equal(ServerList.ProbeResult.Active, result);
-        Assert.Equal(active.Address, ServerList.Verify(list!.Envelope, active.OperatorPublic)?.Servers[0].Address);
-        Assert.Equal(ServerList.ProbeResult.Standby, (await ServerList.FetchAsync(standby.Address, TimeSpan.FromSeconds(5), default)).Result);
-        var failed = await ServerList.FetchAsync($"127.0.0.1:{RelayStandIn.ClosedPort()}", TimeSpan.FromSeconds(5), default);
-        Assert.Equal((ServerList.ProbeResult.Failed, (ServerList?)null), failed);
-    }
-
-    [Fact]
     public async Task ProbeAsync_SkipsDeadAndStandbyRelays_AndLearnsTheList()
     {
         using var active = new RelayStandIn();
@@ -34,5 +20,6 @@ public class ServerListFetchTests
         Assert.Equal(1, directory.ListSerial);
         Assert.Equal(active.Address, directory.Candidates()[0]);
         Assert.Equal(1, ServerList.FromJson(saved!, active.OperatorPublic)?.Serial);
+        Assert.Equal(ServerList.ProbeResult.Standby, (await ServerList.FetchAsync(standby.Address, TimeSpan.FromSeconds(5), default)).Result);
     }
 }

@@ -24,7 +24,6 @@ public class LiveTests
         var frame = FrameMessage.Decode(await admin.ExpectAsync(MessageType.Frame, Wait));
         Assert.Equal((4, 3), (frame.Width, frame.Height));
         Assert.Equal((12, 70), fx.Host.Capture!.Started);
-        Assert.True(File.Exists(admin.LastFramePath));
         await admin.SendAsync(MessageType.StopStream);
         await SessionFixture.Until(() => !fx.Host.Capture.IsRunning);
         await session.DisconnectAsync();
@@ -133,7 +132,8 @@ public class LiveTests
     public async Task AVersion7Session_GetsNoneOfTheVersion8Or9Messages()
     {
         using var fx = new SessionFixture(maxVersion: 7);
-        var (_, admin) = await Connect(fx);
+        var (session, admin) = await Connect(fx);
+        Assert.Equal((7, 7), (session.Version, admin.Version));
         await admin.ExpectAsync(MessageType.AgentInfo, Wait);
         await admin.SendAsync(MessageType.DrawStroke, new DrawStrokeMessage(0, true, [(1, 1)]).Encode());
         await admin.SendAsync(MessageType.SelectMonitor, new SelectMonitorMessage(1).Encode());

@@ -85,16 +85,6 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task VersionMismatch_FallsBackToAnOlderVersion()
-    {
-        using var fx = new SessionFixture(maxVersion: 7);
-        await using var session = fx.Session();
-        await session.ConnectAsync();
-        Assert.Equal(7, session.Version);
-        Assert.Equal(7, (await fx.Admin.NextSessionAsync(SessionFixture.Wait)).Version);
-    }
-
-    [Fact]
     public void Targets_ComeFromTheSettings()
     {
         var relay = SessionTarget.FromSettings(new ClientSettings { UseRelay = true, SecurityCode = "ABCD-0000-0000-0000-0000-0000" }, "relay.example:7701", "07-123456", out var error);
