@@ -65,7 +65,10 @@ public sealed class FileTransferManager : IDisposable
                 Find(result.Id, TransferDirection.Outgoing)?.Verified.TrySetResult(result.Flag);
                 return true;
             case MessageType.FileCancel:
-                if (Find(FileFlagMessage.Decode(payload).Id, null) is { IsFinished: false } cancelled)
+                // The message names no direction: the incoming transfer first, then the outgoing one, whichever still runs.
+                var cancelId = FileFlagMessage.Decode(payload).Id;
+                if (new[] { Find(cancelId, TransferDirection.Incoming), Find(cancelId, TransferDirection.Outgoing) }
+                        .FirstOrDefault(t => t is { IsFinished: false }) is { } cancelled)
                     Stop(cancelled, TransferState.Cancelled, "상대가 취소했습니다");
                 return true;
             default:
@@ -219,12 +222,10 @@ public sealed class FileTransferManager : IDisposable
         }
     }
 
-    /// <summary>방향이 없으면(FileCancel) 받는 전송을 먼저, 다음에 보내는 전송을 찾는다.</summary>
-    private FileTransfer? Find(uint id, TransferDirection? direction)
+    private FileTransfer? Find(uint id, TransferDirection direction)
     {
         lock (_transfers)
-            return direction is { } d ? _transfers.GetValueOrDefault((id, d))
-                : _transfers.GetValueOrDefault((id, TransferDirection.Incoming)) ?? _transfers.GetValueOrDefault((id, TransferDirection.Outgoing));
+            return _transfers.GetValueOrDefault((id, direction));
     }
 
     /// <summary>전송을 끝낸다: 멈추고, 임시 파일을 지우고, tell이면 상대에게 FileCancel을 보낸다.</summary>
