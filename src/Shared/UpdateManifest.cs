@@ -172,9 +172,9 @@ public sealed record UpdateManifest(
         Math.Max(v.Build, 0),
         Math.Max(v.Revision, 0));
 
-    /// <summary>리비전이 없으면 세 자리, 있으면 네 자리로 표시한다.</summary>
+    /// <summary>리비전이 없으면 세 자리(빠진 빌드 번호는 0), 있으면 네 자리로 표시한다.</summary>
     public static string Describe(System.Version v)
     {
-        return v.Revision <= 0 ? v.ToString(3) : v.ToString(4);
+        return v.Revision <= 0 ? Normalize(v).ToString(3) : v.ToString(4);
     }
 }

@@ -102,9 +102,10 @@ static class CompanyCodeLookup
                 ? CompanyLookupAction.AskChange
                 : CompanyLookupAction.Pin;
 
-        // A timeout or DNS failure leaves a matching pinned code in place rather than
-        // refusing service.
-        if (outcome.Status is CompanyLookupStatus.InvalidCode or CompanyLookupStatus.FakeRelay)
+        // A malformed code, an unproven relay and a company the relay reports as not registered
+        // are refused outright; a timeout or DNS failure may keep a matching pinned code below.
+        if (outcome.Status is CompanyLookupStatus.InvalidCode or CompanyLookupStatus.FakeRelay
+            or CompanyLookupStatus.NotFound)
             return CompanyLookupAction.Reject;
 
         // Any other failure keeps service only when the pinned company code equals the looked-up

@@ -21,6 +21,8 @@ sealed class BannerForm
     static Icon? s_icon;
     /// <summary>지금 트레이 메시지를 쥐고 있는 배너(가장 최근에 띄워진 세션의 것).</summary>
     static BannerForm? s_current;
+    /// <summary>띄워진 뒤 아직 닫히지 않은 배너들(띄운 순서).</summary>
+    static readonly List<BannerForm> s_shown = [];
 
     readonly Action _disconnect;
     bool _shown, _closed;
@@ -50,6 +52,7 @@ sealed class BannerForm
     {
         if (_closed || _shown) return;
         _shown = true;
+        s_shown.Add(this);
         s_current = this;
         ApplyText();
         s_tray!.Visible = true;
@@ -60,11 +63,14 @@ sealed class BannerForm
     {
         if (_closed) return;
         _closed = true;
-        // An older banner closing leaves the icon visible for the session that took it over.
+        s_shown.Remove(this);
+        // An older banner closing leaves the icon visible for the session that took it over; the
+        // current one closing hands the tray back to the newest session still shown.
         if (s_current == this)
         {
-            s_current = null;
-            s_tray!.Visible = false;
+            s_current = s_shown.LastOrDefault();
+            if (s_current is null) s_tray!.Visible = false;
+            else s_current.ApplyText();
         }
     }
 

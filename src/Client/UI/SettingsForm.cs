@@ -19,6 +19,8 @@ sealed partial class SettingsForm : Form
     private string _relayAddress = "";
     private bool _relayUnlocked;
     private CancellationTokenSource? _registerCts;
+    // 상태 줄이 마지막으로 본 등록·연결 상태 — 이것이 바뀔 때만 타이머가 상태 줄을 새로 쓴다
+    private (bool Registered, bool Online) _fixedState;
 
     // 회사 코드 모드 — 회사 코드 하나로 조회해 보안 코드를 채운다.
     private readonly bool _companyMode = CompanyCodeLookup.Enabled;
@@ -164,9 +166,11 @@ sealed partial class SettingsForm : Form
 
     /// <summary>
     /// The timer runs every 1000 ms so the registration and online state stay current. During a
-    /// registration the status line shows progress and must not be overwritten.
+    /// registration the status line shows progress and must not be overwritten, and an error,
+    /// warning or note stays until the registration or online state changes.
     /// </summary>
-    private void OnTimerTick(object? sender, EventArgs e) => UpdateFixed(keepStatus: _registerCts is not null);
+    private void OnTimerTick(object? sender, EventArgs e) => UpdateFixed(keepStatus: _registerCts is not null
+        || _fixedState == (_host!.Registration is not null, _host.FixedOnline));
 
     // ---- 고정 등록 ------------------------------------------------------------
 
@@ -401,6 +405,7 @@ sealed partial class SettingsForm : Form
         // selection.
         if (isRegistered && _fixedName.Text != registration!.Name) _fixedName.Text = registration.Name;
         if (isRegistered && _fixedCategory.Text != registration!.Category) _fixedCategory.Text = registration.Category;
+        _fixedState = (isRegistered, _host.FixedOnline);
         if (keepStatus) return;
         if (!isRegistered)
         {

@@ -23,6 +23,8 @@ public class CompanyCodeLookupTests
         Assert.Equal(CompanyLookupAction.Reject, CompanyCodeLookup.Decide(Outcome(CompanyLookupStatus.NetworkError), "ABCE", OtherCode));
         Assert.Equal(CompanyLookupAction.Reject, CompanyCodeLookup.Decide(Outcome(CompanyLookupStatus.NetworkError), "ABCD", "12"));
         Assert.Equal(CompanyLookupAction.Reject, CompanyCodeLookup.Decide(Outcome(CompanyLookupStatus.FakeRelay), "ABCD", OtherCode));
+        // A company the relay says is no longer registered loses its pin.
+        Assert.Equal(CompanyLookupAction.Reject, CompanyCodeLookup.Decide(Outcome(CompanyLookupStatus.NotFound), "ABCD", OtherCode));
     }
 
     [Fact]
